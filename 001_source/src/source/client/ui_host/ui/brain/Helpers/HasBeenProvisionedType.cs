@@ -1,0 +1,9 @@
+namespace ui.brain.Helpers
+{
+    public enum HasBeenProvisionedOutcome
+    {
+        Provisioned,
+        NotProvisioned,
+        Unknown
+    }
+}

@@ -1,0 +1,8 @@
+namespace ui.brain.Messages
+{
+    public enum ActivateResult
+    {
+        Error,
+        Success
+    }
+}

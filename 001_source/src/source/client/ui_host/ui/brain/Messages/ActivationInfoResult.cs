@@ -1,0 +1,10 @@
+namespace ui.brain.Messages
+{
+    public enum ActivationInfoResultType
+    {
+        None,
+        Error,
+        EnterPassphrase,
+        CreatePassphrase
+    }
+}

@@ -1,0 +1,10 @@
+namespace ui.brain.Messages
+{
+    public enum BooleanUiMessageDataKey
+    {
+        hideFdaInstructions,
+        fdaPreferencesWaiting,
+        fdaApplicable,
+        finderApplicationsWaiting
+    }
+}

@@ -1,0 +1,11 @@
+namespace ui.brain.Messages
+{
+    public enum CommandType
+    {
+        InitializeARE,
+        UpdateClient,
+        Url,
+        ViewFilesWithIssues,
+        DismissHybridPolicyMessage
+    }
+}

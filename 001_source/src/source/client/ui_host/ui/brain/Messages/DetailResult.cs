@@ -1,0 +1,9 @@
+using Newtonsoft.Json.Linq;
+
+namespace ui.brain.Messages
+{
+    public interface IDetailResultInternals
+    {
+        void SetResult(JObject result);
+    }
+}

@@ -1,0 +1,10 @@
+namespace ui.brain.Messages
+{
+    public enum ReplacementType
+    {
+        Bytes,
+        Number,
+        Percent,
+        String
+    }
+}

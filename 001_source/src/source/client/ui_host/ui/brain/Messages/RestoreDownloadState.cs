@@ -1,0 +1,11 @@
+namespace ui.brain.Messages
+{
+    public enum RestoreDownloadState 
+    {
+        None,
+        PreparingToRestore,
+        PreparingFiles,
+        DownloadingBlocks,
+        DoneDownloading
+    }
+}

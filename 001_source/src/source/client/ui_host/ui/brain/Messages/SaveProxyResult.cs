@@ -1,0 +1,10 @@
+namespace ui.brain.Messages
+{
+    public enum SaveProxyResult
+    {
+        Success,
+        BadScriptLocation,
+        CantParseServer,
+        GeneralError
+    }
+}

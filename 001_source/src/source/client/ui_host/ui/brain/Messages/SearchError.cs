@@ -1,0 +1,10 @@
+namespace ui.brain.Messages
+{
+    public enum SearchError
+    {
+        None,
+        Unknown,
+        UnableToLoad,
+        CatalogSync
+    }
+}

@@ -1,0 +1,9 @@
+namespace ui.brain.Messages
+{
+    public enum SelectRestoreFolderResultType
+    {
+        Cancelled,
+        Error,
+        FolderSelected
+    }
+}

@@ -1,0 +1,7 @@
+namespace ui.brain.StateHelpers {
+  public enum RecentActivityType {
+    Unknown
+    , ProcessingSet
+    , JobInfo
+  }
+}
