@@ -27,6 +27,17 @@ namespace Dalvabex.Common.Infrastructure.InstallationTracking
         Installing_GPORestrictionOfLocalServiceUsersDetected3 =               213,
         Installing_ChangingToRunAsLocalSystemFailed =                   214,
         Installing_CouldNotRunAsAdminUser =                             215, 
+        RightSettingFailure =                                           216,
+
+        DJO_WorkingDirectoryCleanupFailed =                             300,
+        DJO_CheckForFailureWhilePerfomingAction =                       301,
+        DJO_ProcessFailureNoUpgrade =                                   302,
+        DJO_ProcessFailure =                                            303,
+        DJO_ProcessFailureIgnoreIdentityForSecurity =                   304,
+        DJO_ChangeServiceUserFailure =                                  305,
+        DJO_SetServiceUserPasswordFailure =                             306,
+        DJO_UnknownAgentError =                                         307,
+        DJO_ProcessBackupMonitoringFailed =                             308,
 
 		Activation_NoInstallationIdSupplied =                           1001,
 		Activation_NoVaultUrlSupplied =                                 1002,
