@@ -119,7 +119,7 @@ namespace ui.brain.StateHelpers
                                 return;
                             case LocalDeviceState.ADSCancelled:
                                 lockObj.Protection.StringName = "MainStatus_TopStatus_ProtectionStatusCancelled";
-                                lockObj.ProtectionExplanation.StringName = "MainStatus_TopStatus_ProtectionExplanation_ContactAdmin)";
+                                lockObj.ProtectionExplanation.StringName = "MainStatus_TopStatus_ProtectionExplanation_ContactAdmin";
                                 lockObj.ProtectionIcon.StringName = "RedX_16x16";
                                 break;
                             case LocalDeviceState.ADSSuspended:
@@ -278,7 +278,7 @@ namespace ui.brain.StateHelpers
                                     lockObj.ProtectionExplanation.Visible = true;
                                     if ((item.InfoLong1 & CatalogSyncFinalizingFlag) == CatalogSyncFinalizingFlag)
                                     {
-                                        lockObj.ProtectionExplanation.StringName = "StringNames.MainStatus_Notifications_CatalogSync_Finalize";
+                                        lockObj.ProtectionExplanation.StringName = "MainStatus_Notifications_CatalogSync_Finalize";
                                     }
                                     else if ((item.InfoLong1 & CatalogSyncDownloadedFlag) == CatalogSyncDownloadedFlag)
                                     {
@@ -423,7 +423,7 @@ namespace ui.brain.StateHelpers
                                 lockObj.SelfManagedPolicy = false;
                                 lockObj.HybridManagedPolicy = false;
                             }
-                            _brain.UpdatePolicy(lc, selfManagedPolicy.BooleanRuntimeSetting, hybridManagedPolicy, brainPolicyValueChanged);
+                            _brain.UpdatePolicy(lc, !lockObj.SelfManagedPolicy, hybridManagedPolicy, brainPolicyValueChanged);
                         }
                     }
                 }
