@@ -23,7 +23,7 @@ namespace BranoVex
     {
         // Paths used to deploy the Angular UI
         private const string AngularUiPath = "ui";
-        private const string AngularUiImagesPath = "ui\\assets\\images";
+        private const string AngularUiImagesPath = "ui/assets/images";
         private const string AngularUiZipName = "uidist.zip";
 
         internal const ushort PROCESSOR_ARCHITECTURE_INTEL = 0;
@@ -545,7 +545,7 @@ namespace BranoVex
                 //Set up NTFS rights
                 int bGroupSet = 1;
                 DirectoryInfo Directorydata = new DirectoryInfo(session.CustomActionData["WORKINGDIR"]);
-                Directorydata.Attributes = FileAttributes.Hidden | FileAttributes.Directory;
+                Directorydata.Attributes = System.IO.FileAttributes.Hidden | System.IO.FileAttributes.Directory;
                 bool addbase = (bGroupSet != 0) && DirectoryLockdownSecurity.AddDirectorySecurity(session.CustomActionData["LOG"], session.CustomActionData["WORKINGDIR"], Groupaccount, FileSystemRights.FullControl, AccessControlType.Allow);
                 DirectoryLockdownSecurity.RemoveDirectoryInheritance(session.CustomActionData["LOG"], session.CustomActionData["WORKINGDIR"]);
 

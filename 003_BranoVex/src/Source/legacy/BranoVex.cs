@@ -6,7 +6,6 @@ using System.Management;
 using System.ServiceProcess;
 using System.Security.AccessControl;
 using System.Windows.Forms;
-using DCCommon.Installation;
 using Ionic.Zip;
 
 namespace Legacy
