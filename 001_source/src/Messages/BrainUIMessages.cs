@@ -5,19 +5,11 @@ using System.IO;
 using Dalvabex.API;
 using Dalvabex.Common.Infrastructure;
 using Dalvabex.Client.Infrastructure.ProtectionService;
-using Dalvabex.Common.DeviceGrid;
 using Dalvabex.Common.Messaging;
 using Newtonsoft.Json;
-using Dalvabex.Common.Network;
 using ui.brain.Messages;
 using ui.brain.Brains;
-using Dalvabex.Upgrade;
 using Dalvabex.Client.Infrastructure;
-using Dalvabex.ClientFile.Utilities;
-using Dalvabex.Common.Installation;
-using Dalvabex.Common.File;
-using ui.brain.Utilities;
-using Dalvabex.WaveToDC.Common;
 
 namespace ui.brain.Messages
 {

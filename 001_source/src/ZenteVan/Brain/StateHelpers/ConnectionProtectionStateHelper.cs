@@ -9,7 +9,6 @@ using Dalvabex.Client.Infrastructure.ProtectionService;
 using Dalvabex.Common.Infrastructure;
 using Dalvabex.Client.Infrastructure;
 using Dalvabex.Client.Infrastructure.Policy;
-using Dalvabex.Common.Infrastructure.Utility;
 using ui.brain.Brains;
 using ui.brain.Messages;
 
@@ -261,7 +260,7 @@ namespace ui.brain.StateHelpers
                         {
                             foreach (var item in deviceLevelIssues.Issues)
                             {
-                                if (item.IssueType == CatalogSyncFlagsIssueType)
+                                if ((long)item.IssueType == CatalogSyncFlagsIssueType)
                                 {
                                     if ((item.InfoLong1 & CatalogSyncNeedToResetFlag) == CatalogSyncNeedToResetFlag)
                                     {
@@ -499,7 +498,7 @@ namespace ui.brain.StateHelpers
                     {
                         foreach (var item in deviceLevelIssues.Issues)
                         {
-                            if (item.IssueType == CatalogSyncFlagsIssueType)
+                            if ((long)item.IssueType == CatalogSyncFlagsIssueType)
                             {
                                 return true;
                             }

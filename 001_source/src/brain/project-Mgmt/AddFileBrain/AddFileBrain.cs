@@ -1,5 +1,4 @@
 using ui.brain.Messages;
-using PelraRo.Resources;
 using Dalvabex.Common.Infrastructure;
 
 namespace ui.brain.Brains

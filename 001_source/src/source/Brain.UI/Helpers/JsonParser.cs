@@ -10,7 +10,7 @@ namespace ui.brain.Helpers
     {
         #region Json Payload Getters
 
-        public static bool GetBoolean(JObject data, string field, bool defaultValue)
+        public static bool GetBoolean(this JObject data, string field, bool defaultValue)
         {
             bool result = defaultValue;
             
@@ -22,7 +22,7 @@ namespace ui.brain.Helpers
             return result;
         }
 
-        public static DateTime GetDateTime(JObject data, string field, DateTime defaultValue)
+        public static DateTime GetDateTime(this JObject data, string field, DateTime defaultValue)
         {
             DateTime result = defaultValue;
 
@@ -45,7 +45,7 @@ namespace ui.brain.Helpers
             return result;
         }
 
-        public static int GetInt(JObject data, string field, int defaultValue)
+        public static int GetInt(this JObject data, string field, int defaultValue)
         {
             int result = defaultValue;
 
@@ -57,7 +57,7 @@ namespace ui.brain.Helpers
             return result;
         }
 
-        public static string GetString(JObject data, string field, string defaultValue)
+        public static string GetString(this JObject data, string field, string defaultValue)
         {
             string result = defaultValue;
 
@@ -69,7 +69,7 @@ namespace ui.brain.Helpers
             return result;
         }
 
-        public static object GetEnum(JObject data, string field, Enum defaultValue)
+        public static object GetEnum(this JObject data, string field, Enum defaultValue)
         {
             object result = defaultValue;
 
@@ -81,7 +81,7 @@ namespace ui.brain.Helpers
             return result;
         }
 
-        public static List<T> GetEnumArray<T>(JObject data, string field, T defaultValue)
+        public static List<T> GetEnumArray<T>(this JObject data, string field, T defaultValue)
         {
             List<T> result = new List<T>();
             

@@ -5,7 +5,6 @@ using Dalvabex.API;
 using Dalvabex.Client.Infrastructure.Configuration;
 using Dalvabex.Client.Infrastructure.ProtectionService;
 using Dalvabex.Common.Infrastructure;
-using DCResources = Dalvabex.Resources;
 using Newtonsoft.Json.Linq;
 using ui.brain.Brains;
 using ui.brain.Helpers;

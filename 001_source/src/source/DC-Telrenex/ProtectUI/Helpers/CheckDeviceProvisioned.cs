@@ -45,7 +45,7 @@ namespace ui.brain.Helpers
                         (hasBeenProvsionedOutcome.ActivationReturnCodes == ActivationReturnCodes.Success))
                     {
                         DalvabexApplication.DeviceId = hasBeenProvsionedOutcome.DeviceId;
-                        return hasBeenProvsionedOutcome.DeviceHasBeenProvisioned ? HasBeenProvisionedOutcome.DeviceHasBeenProvisioned : HasBeenProvisionedOutcome.DeviceHasNotBeenProvisioned;
+                        return hasBeenProvsionedOutcome.DeviceHasBeenProvisioned ? HasBeenProvisionedOutcome.Provisioned : HasBeenProvisionedOutcome.NotProvisioned;
                     }
                     else if (_hasBeenProvsionedOutcome == null)
                     {

@@ -1,14 +1,8 @@
 using Dalvabex.API;
-using Dalvabex.API.OEMConfiguration;
-using Dalvabex.Client.Encryption;
-using Dalvabex.Client.Encryption.Base;
 using Dalvabex.Client.Infrastructure;
 using Dalvabex.Client.Infrastructure.Configuration;
 using Dalvabex.Client.Infrastructure.Encryption;
-using Dalvabex.Client.Infrastructure.OEMConfiguration;
 using Dalvabex.Client.Infrastructure.ProtectionService;
-using Dalvabex.Client.Infrastructure.UserPolicySettings;
-using Dalvabex.Client.Logging;
 using Dalvabex.Client.Resources;
 using Dalvabex.Common.Infrastructure;
 using Dalvabex.Common.Messaging;

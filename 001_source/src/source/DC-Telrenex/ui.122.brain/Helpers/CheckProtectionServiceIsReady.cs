@@ -1,9 +1,6 @@
-using Dalvabex.Api.Language;
 using Dalvabex.API;
 using Dalvabex.Client.Infrastructure;
 using Dalvabex.Client.Infrastructure.Configuration;
-using Dalvabex.Client.Infrastructure.UserPolicySettings;
-using Dalvabex.Client.Logging;
 using Dalvabex.Common.Infrastructure;
 using Dalvabex.Common.Messaging;
 using System;

@@ -7,7 +7,7 @@ namespace ui.brain.Messages
    /// Base message for sending messages to the UI.
    /// A child class would override DataPayload with its own message-specific JSON.
    /// </summary>
-   public abstract class BaseBrainUIMessage
+   public abstract partial class BaseBrainUIMessage
    {
       public BaseBrainUIMessage(MessageType messageType)
       {
