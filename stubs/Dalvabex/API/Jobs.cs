@@ -1,5 +1,5 @@
-// Stand-in for the maker's library Dalvabex.API (not this product's code): backup activity, restore and vault-erase
-// jobs, their file lists and the restore / vault-erase request.
+// Stand-in for the maker's libraries Dalvabex.API and Dalvabex.Common.Infrastructure.Messaging.Restore (not this
+// product's code): backup activity, restore and vault-erase jobs, their file lists and the restore / vault-erase request.
 using System;
 using System.Text;
 

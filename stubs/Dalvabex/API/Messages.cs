@@ -1,5 +1,5 @@
-// Stand-in for the maker's library Dalvabex.API (not this product's code): the messages of the protection service's
-// command interface, their outcome and the completion handler every command calls.
+// Stand-in for the maker's libraries Dalvabex.API and Dalvabex.Common.Infrastructure.Messaging (not this product's
+// code): the messages of the protection service's command interface, their outcome and the completion handler.
 using System;
 using Dalvabex.Common.Infrastructure.Configuration;
 

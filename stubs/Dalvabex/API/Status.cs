@@ -1,4 +1,4 @@
-// Stand-in for the maker's libraries Dalvabex.API, Dalvabex.Client.Infrastructure(.ProtectionService, .Notifier,
+// Stand-in for the maker's libraries Dalvabex.API and Dalvabex.Client.Infrastructure(.ProtectionService, .Notifier,
 // .Encryption) (not this product's code): the protection service's state as the client reads it.
 using System;
 using Dalvabex.Client.Infrastructure.Encryption;

@@ -1,6 +1,6 @@
-// Stand-in for the maker's library Dalvabex.Common.Infrastructure (configuration part), not this product's code:
-// settings are read from and written to one JSON file, {"Category": {"Name": value}}, in the client's shared folder;
-// a setting that is missing or unreadable gives the caller's default.
+// Stand-in for the maker's libraries Dalvabex.Common.Infrastructure and .Configuration (configuration part; not this
+// product's code): settings are read from and written to one JSON file, {"Category": {"Name": value}}, in the client's
+// shared folder; a setting that is missing or unreadable gives the caller's default.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,4 +1,4 @@
-// Stand-in for the maker's library Dalvabex.Common.Infrastructure (logging part), not this product's code:
+// Stand-in for the maker's libraries Dalvabex.Common.Infrastructure and .Logging (logging part; not this product's code):
 // LoggingContext and MethodLogging append lines to a log file in DalvabexClient.Folders.LogsFolder.
 using System;
 using System.Collections.Generic;
