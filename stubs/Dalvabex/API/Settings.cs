@@ -193,8 +193,8 @@ namespace Dalvabex.API
 		Success,
 		ConfigurationNotFound,
 		NoConfigurationFound = ConfigurationNotFound,
-		FileNotExists,
-		ReadUpdate,
+		FileNotExists = ConfigurationNotFound,
+		ReadUpdate = Success,
 	}
 
 	public class GetConfigurationOutput
