@@ -7,6 +7,8 @@ using System.IO;
 using System.Linq;
 using Dalvabex.API;
 using Dalvabex.Client.Infrastructure.Notifier;
+using Dalvabex.Common.Infrastructure.Messaging;
+using Dalvabex.Common.Infrastructure.Messaging.Restore;
 using Newtonsoft.Json.Linq;
 
 namespace Dalvabex.Client.Infrastructure.ProtectionService

@@ -4,6 +4,7 @@ using System;
 using System.Linq;
 using Dalvabex.API;
 using Dalvabex.Common.Infrastructure.Configuration;
+using Dalvabex.Common.Infrastructure.Messaging;
 using Dalvabex.Common.Infrastructure.Utilities;
 using Newtonsoft.Json.Linq;
 
@@ -76,10 +77,13 @@ namespace Dalvabex.Client.Infrastructure.ProtectionService
 
         private static WebProxyItem ToWebProxyItem(JObject proxy)
         {
-            return new WebProxyItem(proxy["type"]?.ToObject<WebProxyType>() ?? WebProxyType.IE, (string)proxy["server"] ?? string.Empty,
-                (string)proxy["username"] ?? string.Empty, SecureStringHelper.CreateSecureString((string)proxy["password"] ?? string.Empty))
+            return new WebProxyItem
             {
-                Script = (string)proxy["script"] ?? string.Empty
+                Type = proxy["type"]?.ToObject<WebProxyType>() ?? WebProxyType.IE,
+                Server = (string)proxy["server"] ?? string.Empty,
+                Script = (string)proxy["script"] ?? string.Empty,
+                Username = (string)proxy["username"] ?? string.Empty,
+                Password = SecureStringHelper.CreateSecureString((string)proxy["password"] ?? string.Empty)
             };
         }
 
