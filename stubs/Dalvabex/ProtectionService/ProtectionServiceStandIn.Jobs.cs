@@ -202,7 +202,11 @@ namespace Dalvabex.Client.Infrastructure.ProtectionService
             List<CatalogEntry> entries = CatalogEntries();
             List<CatalogEntry> selected = (request.LocationSpaceSelection?.RootLocations ?? new LocationSelection[0])
                 .Select(s => entries.FirstOrDefault(e => e.Number == s.LocationNumber)).Where(e => e != null).ToList();
-            List<CatalogEntry> files = entries.Where(e => !e.IsFolder && selected.Any(s => e.Number == s.Number || e.Path.StartsWith(s.Path + "/", StringComparison.Ordinal))).ToList();
+            PointInTimeRestore pointInTime = jobType == JobType.Vaulterase
+                ? new PointInTimeRestore(DateTime.MaxValue, true, false)
+                : new PointInTimeRestore(request.RestoreTimeUtc == DateTime.MinValue ? DateTime.UtcNow : request.RestoreTimeUtc, request.IncludeDeletedFiles, request.RestoreFileFromFirstBackupAfterTheDateChosen);
+            List<CatalogEntry> files = entries.Where(e => !e.IsFolder && VersionAt(e, pointInTime) != null
+                && selected.Any(s => e.Number == s.Number || e.Path.StartsWith(s.Path + "/", StringComparison.Ordinal))).ToList();
             if (files.Count == 0)
             {
                 return Tuple.Create(new MessageResponse(MessageOutcome.FailureInvalid, "Nothing in the catalog is selected."), new SubmissionResult(false, request.Id));
@@ -213,7 +217,7 @@ namespace Dalvabex.Client.Infrastructure.ProtectionService
                 { "kind", jobType.ToString() },
                 { "status", JobStatus.SubmissionPending.ToString() },
                 { "startTimeUtc", DateTime.UtcNow },
-                { "files", new JArray(files.Select(f => new JObject { { "path", f.Path }, { "size", (long?)VersionAt(f, null)?["size"] ?? 0 } })) }
+                { "files", new JArray(files.Select(f => new JObject { { "path", f.Path }, { "size", (long?)VersionAt(f, pointInTime)["size"] ?? 0 } })) }
             };
             Activities().Add(job);
             if (jobType == JobType.Restore)
