@@ -530,17 +530,13 @@ namespace ui.brain.Brains
             LoggingContext loggingContext = new LoggingContext(true, "[HybridAppCommunication]", "MainBrain.CancelVaultEraseCompleted");
             using (MethodLogging methodLogging = new MethodLogging(loggingContext, "MainBrain.CancelVaultEraseCompleted"))
             {
-                bool cancelled = messageResponse.MessageOutcome == MessageOutcome.Success && simpleMessage != null && simpleMessage.Success;
-                if (cancelled)
-                {
-                    this._vaultEraseJobId = Guid.Empty;
-                }
-                else
+                if (messageResponse.MessageOutcome != MessageOutcome.Success)
                 {
                     methodLogging.Log(LogLevel.Warning, "CancelJob returned with an error.", "MessageOutcome = " + messageResponse.MessageOutcome);
                 }
 
-                this.InvokeAction(loggingContext, new SetAllowVaultEraseMessage() { Allowed = cancelled });
+                this._vaultEraseJobId = Guid.Empty;
+                this.InvokeAction(loggingContext, new SetAllowVaultEraseMessage() { Allowed = this.VaultEraseProcessingState != ProcessingState.Processing });
             }
         }
 
