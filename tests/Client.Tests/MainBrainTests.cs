@@ -175,10 +175,10 @@ namespace Client.Tests
                 JToken progress = window.Page.WaitFor(MessageType.UPDATE_VAULT_ERASE_STATUS)["data"];
                 Assert.Equal(1, (int)progress["numberOfFilesErased"]);
                 Assert.Equal(1, (int)progress["numberOfFilesToErase"]);
+                Assert.True((bool)window.Page.WaitFor(MessageType.SET_ALLOW_VAULT_ERASE)["data"]["allowed"]);
 
-                int since = window.Page.Count;
-                window.Brain.CancelVaultErase();
-                Assert.True((bool)window.Page.WaitFor(MessageType.SET_ALLOW_VAULT_ERASE, since)["data"]["allowed"]);
+                window.Brain.InitiateRestorePathLookup("{ 'locationNumber': 3 }");
+                Assert.DoesNotContain("report.docx", window.Page.WaitFor(MessageType.UPDATE_RESTORE_CURRENT_VIEW).ToString());
             }
         }
 

@@ -547,13 +547,15 @@ namespace ui.brain.Brains
                 try
                 {
                     bool processing = this.VaultEraseProcessingState == ProcessingState.Processing;
+                    bool initializing = processing && vaultEraseProcessingInformation.NumberOfFilesToErase == 0;
+                    bool erasing = processing && vaultEraseProcessingInformation.NumberOfFilesErased < vaultEraseProcessingInformation.NumberOfFilesToErase;
                     this.InvokeAction(loggingContext, new UpdateVaultEraseProgressMessage()
                     {
-                        IsInitializing = processing && vaultEraseProcessingInformation.NumberOfFilesToErase == 0,
+                        IsInitializing = initializing,
                         NumberOfFilesErased = vaultEraseProcessingInformation.NumberOfFilesErased,
                         NumberOfFilesToErase = vaultEraseProcessingInformation.NumberOfFilesToErase
                     });
-                    this.InvokeAction(loggingContext, new SetAllowVaultEraseMessage() { Allowed = !processing });
+                    this.InvokeAction(loggingContext, new SetAllowVaultEraseMessage() { Allowed = !initializing && !erasing });
                 }
                 catch (Exception ex)
                 {
