@@ -32,6 +32,9 @@ namespace Dalvabex.Client.Resources
 		MainStatus_Notifications_CatalogSync_Finalize,
 		DalvabexUIUrl,
 		DalvabexWebsiteUrl,
+		ApplicationName_0,
+		WebsiteLink_0,
+		TermsOfServicesLink_0,
 	}
 
 	/// <summary>A context menu entry of the notification definition.</summary>

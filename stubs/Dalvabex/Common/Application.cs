@@ -89,9 +89,13 @@ namespace Dalvabex.Common.Infrastructure.Configuration
 		IE,
 		Script,
 		Manual,
+		External,
 	}
 
-	/// <summary>A web proxy: the system's (IE), a configuration script (Script) or a server (Manual), with its credentials.</summary>
+	/// <summary>
+	/// A web proxy: the system's (IE), a configuration script (Script), a server (Manual) or a server the client found in
+	/// its system's settings (External), with its credentials.
+	/// </summary>
 	public class WebProxyItem
 	{
 		public WebProxyItem()
@@ -105,7 +109,7 @@ namespace Dalvabex.Common.Infrastructure.Configuration
 			{
 				Script = address;
 			}
-			else if (type == WebProxyType.Manual)
+			else if (type == WebProxyType.Manual || type == WebProxyType.External)
 			{
 				Server = address;
 			}

@@ -15,6 +15,7 @@ namespace Dalvabex.Common.Infrastructure
 		HYPERDEBUG = 0,
 		Verbose = 1,
 		Debug = 2,
+		DEBUG = Debug,
 		Diagnostic = Debug,
 		Checkpoint = 3,
 		Info = 4,
@@ -63,6 +64,18 @@ namespace Dalvabex.Common.Infrastructure
 		public LogLevel LogLevel
 		{
 			get { return LogWriter.Level; }
+		}
+	}
+
+	/// <summary>The logging contexts shared by a program's parts.</summary>
+	public static class CommonLogging
+	{
+		private static LoggingContext _currentUserProcessContext;
+
+		/// <summary>The context of the program running for the signed-in user (the client).</summary>
+		public static LoggingContext CurrentUserProcessContext
+		{
+			get { return _currentUserProcessContext ?? (_currentUserProcessContext = new LoggingContext(true, "[CurrentUserProcess]", "Current user process")); }
 		}
 	}
 
