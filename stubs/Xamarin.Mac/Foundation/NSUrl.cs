@@ -34,8 +34,9 @@ namespace Foundation
 		}
 
 		/// <summary>
-		/// Answers NSURLVolumeNameKey: the name of the volume holding the file, as the file system reports it (Mono names
-		/// a volume by its mount point). A file that does not exist gives NSFileReadNoSuchFileError (260).
+		/// Answers NSURLVolumeNameKey: the name of the volume holding the file, a plain name as macOS gives ("Macintosh HD"):
+		/// the last part of its mount point, or for the root the device mounted there ("/dev/vda" gives "vda"); Mono's own
+		/// label of a volume is its mount point. A file that does not exist gives NSFileReadNoSuchFileError (260).
 		/// </summary>
 		public bool TryGetResource(NSString key, out NSObject value, out NSError error)
 		{
@@ -54,9 +55,20 @@ namespace Foundation
 				.Where(d => path == d.Name.TrimEnd('/') || path.StartsWith(d.Name.EndsWith("/") ? d.Name : d.Name + "/"))
 				.OrderByDescending(d => d.Name.Length)
 				.First();
-			value = new NSString(volume.VolumeLabel);
+			value = new NSString(VolumeName(volume.Name.TrimEnd('/')));
 			error = null;
 			return true;
+		}
+
+		private static string VolumeName(string mountPoint)
+		{
+			var name = System.IO.Path.GetFileName(mountPoint);
+			if (name.Length == 0 && File.Exists("/proc/mounts"))
+			{
+				var device = File.ReadAllLines("/proc/mounts").Select(line => line.Split(' ')).LastOrDefault(fields => fields.Length > 1 && fields[1] == "/");
+				name = device == null ? string.Empty : System.IO.Path.GetFileName(device[0].TrimEnd('/'));
+			}
+			return name.Length == 0 ? "root" : name;
 		}
 
 		public override string ToString()
