@@ -115,7 +115,7 @@ namespace Dalvabex.Client.Infrastructure.ProtectionService
             int parentNumber = parent == null ? 0 : parent.Number;
             List<CatalogLocation> children = entries.Where(e => e.ParentNumber == parentNumber)
                 .Select(e => ToCatalogLocation(e, entries, query.PointInTimeRestore)).Where(l => l != null).ToList();
-            return CatalogList(children, query.MaximumNumberOfFilesOrInstancesToReturn, parent == null ? new CatalogLocation { LocationNumber = 0, ParentLocationNumber = 0, Name = "/", FullPath = "/", LocationType = LocationType.Directory } : ToCatalogLocation(parent, entries, null));
+            return CatalogList(children, query.MaximumNumberOfFilesOrInstancesToReturn, parent == null ? null : ToCatalogLocation(parent, entries, null));
         }
 
         private CatalogLocationList SearchCatalog(CatalogSearchQuery query)
