@@ -54,8 +54,6 @@ namespace Dalvabex.API
 			ActivationReturnCodes = activationReturnCodes;
 			PublicKey = publicKey;
 			EscrowedData = escrowedData;
-			PassphraseAccepted = passphraseAccepted;
-			ActivationToken = activationToken;
 		}
 
 		public DatabaseDeviceStatus DatabaseDeviceStatus { get; set; }
@@ -63,8 +61,6 @@ namespace Dalvabex.API
 		public ActivationReturnCodes ActivationReturnCodes { get; set; }
 		public string PublicKey { get; set; }
 		public string EscrowedData { get; set; }
-		public bool PassphraseAccepted { get; set; }
-		public byte[] ActivationToken { get; set; }
 	}
 
 	public class ActivationInput
@@ -107,10 +103,8 @@ namespace Dalvabex.API
 
 		public DeviceHasBeenProvisionedInput(bool refreshFromServer)
 		{
-			RefreshFromServer = refreshFromServer;
 		}
 
-		public bool RefreshFromServer { get; set; }
 	}
 
 	public class DeviceHasBeenProvisionedOutput

@@ -36,10 +36,7 @@ namespace Dalvabex.API
 			LocationType = locationType;
 			Name = name;
 			FileSize = fileSize;
-			FileAccessTimeSeconds = fileAccessTimeSeconds;
 			FileModifyTimeSeconds = fileModifyTimeSeconds;
-			FileChangeTimeSeconds = fileChangeTimeSeconds;
-			ProcessingFlags = processingFlags;
 			AttemptNumber = attemptNumber;
 			LastBackupTimeUtc = lastBackupTimeUtc;
 			RemovalTimeUTC = removalTimeUtc;
@@ -51,10 +48,7 @@ namespace Dalvabex.API
 		public LocationType LocationType { get; set; }
 		public string Name { get; set; }
 		public long FileSize { get; set; }
-		public long FileAccessTimeSeconds { get; set; }
 		public long FileModifyTimeSeconds { get; set; }
-		public long FileChangeTimeSeconds { get; set; }
-		public int ProcessingFlags { get; set; }
 		public int AttemptNumber { get; set; }
 		public DateTime LastBackupTimeUtc { get; set; }
 		public DateTime RemovalTimeUTC { get; set; }

@@ -164,10 +164,8 @@ namespace Dalvabex.API
 
 		public GetUserPolicySettingInput(string[] settingNames)
 		{
-			SettingNames = settingNames;
 		}
 
-		public string[] SettingNames { get; set; }
 	}
 
 	/// <summary>Asks for a configuration document by category and name (e.g. "Policy", "PersonalBackup").</summary>

@@ -59,11 +59,9 @@ namespace Dalvabex.Common.Infrastructure
 	{
 		public ConfigurationModificationEventArgs(T oldValue, T newValue)
 		{
-			OldValue = oldValue;
 			NewValue = newValue;
 		}
 
-		public T OldValue { get; private set; }
 		public T NewValue { get; private set; }
 	}
 

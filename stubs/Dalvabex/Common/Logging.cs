@@ -49,7 +49,6 @@ namespace Dalvabex.Common.Infrastructure
 		{
 			Enabled = enabled;
 			Tag = tag;
-			Description = description;
 		}
 
 		public static LoggingContext DefaultContext
@@ -59,7 +58,6 @@ namespace Dalvabex.Common.Infrastructure
 
 		public bool Enabled { get; private set; }
 		public string Tag { get; private set; }
-		public string Description { get; private set; }
 
 		public LogLevel LogLevel
 		{

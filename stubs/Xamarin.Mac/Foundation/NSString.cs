@@ -25,11 +25,9 @@ namespace Foundation
 	{
 		public NSError(NSString domain, nint code)
 		{
-			Domain = domain;
 			Code = code;
 		}
 
-		public NSString Domain { get; }
 
 		public nint Code { get; }
 	}

@@ -510,7 +510,7 @@ namespace ui.brain.Brains
             {
                 try
                 {
-                    Guid jobId = this._vaultEraseJobId != Guid.Empty ? this._vaultEraseJobId : this.CurrentActivity.CurrentlyRestoringJobId;
+                    Guid jobId = this._vaultEraseJobId;
                     if (jobId == Guid.Empty)
                     {
                         return;
