@@ -251,14 +251,11 @@ namespace Dalvabex.API
 		public SaveConfigurationStatus Status { get; set; }
 	}
 
-	/// <summary>Asks which processing rule applies to a path.</summary>
 	public class RuleQueryInput
 	{
-		public string Path { get; set; }
 	}
 
 	public class RuleQueryOutput
 	{
-		public bool Included { get; set; }
 	}
 }

@@ -43,7 +43,6 @@ namespace Dalvabex.Client.Infrastructure.ProtectionService
             Register<IdentityMessage, SimpleStringMessage>("CancelJob", CancelJob);
             Register<EmptyMessage, SimpleStringMessage>("ForceAScanToBeScheduledImmediately", ForceAScanToBeScheduledImmediately);
             Register<VerifyServiceCanWriteToLocationInput, VerifyServiceCanWriteToLocationOutput>("VerifyServiceCanWriteToLocation", VerifyServiceCanWriteToLocation);
-            Register<RuleQueryInput, RuleQueryOutput>("UserPolicyProcessingRuleQuery", input => new RuleQueryOutput());
             Register<SimpleStringMessage, SimpleStringMessage>("SetMainBundleIdForMacApplication", input => { _state["mainBundleId"] = input.Value; return new SimpleStringMessage(true, input.Value); });
             Register<SimpleStringMessage, SimpleStringMessage>("MacOsFdaInstrumentationCollect", input => { _state["fdaInstrumentation"] = input.Value; return new SimpleStringMessage(true, input.Value); });
         }
