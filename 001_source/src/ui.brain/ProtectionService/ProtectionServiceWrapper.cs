@@ -356,11 +356,7 @@ namespace ui.brain.ProtectionService {
               _estimatedTransferBytesRemaining = (long)value;
               break;
             case ServiceNotification.FileProcessingState:
-              ProcessingState previousFileProcessingState = _fileProcessingState;
-              _fileProcessingState = (ProcessingState)value;
-              if (_fileProcessingState != previousFileProcessingState) {
-                brain?.OnFileProcessingStateChanged(context, _fileProcessingState, previousFileProcessingState);
-              }
+              ChangeState(ref _fileProcessingState, (ProcessingState)value, (current, previous) => brain?.OnFileProcessingStateChanged(context, current, previous));
               break;
             case ServiceNotification.FilesRequiringProcessingCount:
               _numberOfFilesRequiringProcessing = (int)value;
@@ -378,11 +374,7 @@ namespace ui.brain.ProtectionService {
               brain?.OnLastCompleteBackupTimeChanged(context, _lastCompleteBackupTimeUtc);
               break;
             case ServiceNotification.LocalDeviceState:
-              LocalDeviceState previousLocalDeviceState = _localDeviceState;
-              _localDeviceState = (LocalDeviceState)value;
-              if (_localDeviceState != previousLocalDeviceState) {
-                brain?.OnLocalDeviceStateChanged(context, _localDeviceState, previousLocalDeviceState);
-              }
+              ChangeState(ref _localDeviceState, (LocalDeviceState)value, (current, previous) => brain?.OnLocalDeviceStateChanged(context, current, previous));
               break;
             case ServiceNotification.NewActivity:
               brain?.OnNewActivity(context, (ActivityType)value);
@@ -393,22 +385,14 @@ namespace ui.brain.ProtectionService {
               }
               break;
             case ServiceNotification.RestoreProcessingState:
-              ProcessingState previousRestoreProcessingState = _restoreProcessingState;
-              _restoreProcessingState = (ProcessingState)value;
-              if (_restoreProcessingState != previousRestoreProcessingState) {
-                brain?.OnRestoreProcessingStateChanged(context, _restoreProcessingState, previousRestoreProcessingState);
-              }
+              ChangeState(ref _restoreProcessingState, (ProcessingState)value, (current, previous) => brain?.OnRestoreProcessingStateChanged(context, current, previous));
               break;
             case ServiceNotification.ScannerContext:
               _scannerContext = (ScannerContext)value ?? new ScannerContext();
               brain?.OnScannerContextChanged(context, _scannerContext);
               break;
             case ServiceNotification.ScannerProcessingState:
-              ProcessingState previousScannerProcessingState = _scannerProcessingState;
-              _scannerProcessingState = (ProcessingState)value;
-              if (_scannerProcessingState != previousScannerProcessingState) {
-                brain?.OnScannerProcessingStateChanged(context, _scannerProcessingState, previousScannerProcessingState);
-              }
+              ChangeState(ref _scannerProcessingState, (ProcessingState)value, (current, previous) => brain?.OnScannerProcessingStateChanged(context, current, previous));
               break;
             case ServiceNotification.UploadProcessingInformation:
               _transferProcessingInformation = (TransferProcessingInformation)value ?? new TransferProcessingInformation();
@@ -427,18 +411,10 @@ namespace ui.brain.ProtectionService {
               _vaultIsOnline = (bool)value;
               break;
             case ServiceNotification.VaultServerState:
-              VaultServerState previousVaultServerState = _vaultServerState;
-              _vaultServerState = (VaultServerState)value;
-              if (_vaultServerState != previousVaultServerState) {
-                brain?.OnVaultServerStateChanged(context, _vaultServerState, previousVaultServerState);
-              }
+              ChangeState(ref _vaultServerState, (VaultServerState)value, (current, previous) => brain?.OnVaultServerStateChanged(context, current, previous));
               break;
             case ServiceNotification.VaultServerStateMessage:
-              string previousVaultServerStateMessage = _vaultServerStateMessage;
-              _vaultServerStateMessage = (string)value ?? string.Empty;
-              if (_vaultServerStateMessage != previousVaultServerStateMessage) {
-                brain?.OnVaultServerStateMessageChanged(context, _vaultServerStateMessage, previousVaultServerStateMessage);
-              }
+              ChangeState(ref _vaultServerStateMessage, (string)value ?? string.Empty, (current, previous) => brain?.OnVaultServerStateMessageChanged(context, current, previous));
               break;
           }
         }
@@ -446,6 +422,15 @@ namespace ui.brain.ProtectionService {
         using (MethodLogging ml = new MethodLogging(context, "ProtectionServiceWrapper.OnServiceNotification")) {
           ml.LogException(LogLevel.Error, "Handling of the service notification " + notification + " failed.", e);
         }
+      }
+    }
+
+    /// <summary>Keeps the state the service announced, and tells the brain (current, previous) when it changed.</summary>
+    private static void ChangeState<T>(ref T state, T value, Action<T, T> changed) {
+      T previous = state;
+      state = value;
+      if (!Equals(state, previous)) {
+        changed(state, previous);
       }
     }
 
