@@ -38,7 +38,7 @@ namespace Dalvabex.Common.Infrastructure
 	}
 
 	/// <summary>
-	/// Where a chain of calls logs to: a tag and a description written on each line.
+	/// Where a chain of calls logs to: a tag written on each line.
 	/// Lines below the level set in the settings ("Logging", "LogLevel", default Debug) are not written.
 	/// </summary>
 	public class LoggingContext
