@@ -36,7 +36,7 @@ namespace Client.Tests
         {
             Directory.CreateDirectory(_home);
             string state = Path.Combine(_home, "state.json");
-            File.WriteAllText(state, "{ 'device': { 'provisioned': true, 'state': 'Licensed' }, 'proxy': [ { 'type': 'Manual', 'server': 'http://proxy.example.test:8080' } ], " +
+            File.WriteAllText(state, "{ 'device': { 'provisioned': true, 'state': 'ADSActivated' }, 'proxy': [ { 'type': 'Manual', 'server': 'http://proxy.example.test:8080' } ], " +
                 "'settings': [ { 'Name': 'ScanningIntervalMinutes', 'PolicyType': 'Numeric', 'DeviceChangable': true, 'LongRuntimeSetting': 120, 'LongDefault': 60, 'LongMinimum': 15, 'LongMaximum': 1440 } ] }");
             ProcessStartInfo startInfo = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ZenteVan.exe") + "\"")
             {

@@ -15,11 +15,6 @@ namespace Client.Tests
     {
         private const string Report = "{ 'locationNumber': 6, 'parentLocationNumber': 3, 'locationType': 'FilesystemFile', 'name': 'report.docx', 'fullPath': '/Users/me/Documents/report.docx' }";
 
-        private static void Licensed(JObject state)
-        {
-            state["device"]["state"] = "Licensed";
-        }
-
         [Fact]
         public void SettingsAreShownAndSaved()
         {
@@ -122,7 +117,7 @@ namespace Client.Tests
         [Fact]
         public void FileIsRestoredToAChosenFolder()
         {
-            using (MainWindow window = new MainWindow(Licensed))
+            using (MainWindow window = new MainWindow())
             {
                 window.Brain.InitiateConfirmRestorability();
                 Assert.Equal("Restorable", (string)window.Page.WaitFor(MessageType.CONFIRM_RESTORABILITY)["data"]["confirmationType"]);
@@ -141,9 +136,27 @@ namespace Client.Tests
         }
 
         [Fact]
+        public void RunningRestoreIsCancelled()
+        {
+            string job = Guid.NewGuid().ToString();
+            using (MainWindow window = new MainWindow(state =>
+            {
+                ((JArray)state["activities"]).Add(JObject.Parse("{ 'id': '" + job + "', 'kind': 'Restore', 'status': 'Started', 'startTimeUtc': '" + DateTime.UtcNow.ToString("o") + "', " +
+                    "'files': [ { 'path': '/Users/me/Documents/report.docx', 'size': 24576, 'status': 'Successful' }, { 'path': '/Users/me/Documents/budget.xlsx', 'size': 8192 } ] }"));
+                state["status"]["currentActivity"]["CurrentlyRestoringJobId"] = job;
+                state["status"]["currentActivity"]["RestoringJobStatus"] = "Started";
+            }))
+            {
+                window.Brain.CancelRestoreJob();
+                Assert.Equal("MainStatus_CurrentActivity_LastRestoreCancelled", (string)window.Page.WaitFor(MessageType.SET_LAST_RESTORE_RESULT,
+                    0, a => a["data"]["lastRestoreEndTime"] != null && (DateTime)a["data"]["lastRestoreEndTime"] > DateTime.UtcNow.AddMinutes(-1))?["data"]["lastRestoreMessage"]);
+            }
+        }
+
+        [Fact]
         public void RestoreWithNothingSelectedIsRefused()
         {
-            using (MainWindow window = new MainWindow(Licensed))
+            using (MainWindow window = new MainWindow())
             {
                 window.Brain.CreateRestoreJob("{ 'catalogLocations': [], 'restoreToOriginalLocation': true }");
                 Assert.Equal("Error", (string)window.Page.WaitFor(MessageType.SET_RESTORE_JOB_CONFIRMATION)["data"]["confirmationType"]);
@@ -179,6 +192,11 @@ namespace Client.Tests
 
                 window.Brain.InitiateRestorePathLookup("{ 'locationNumber': 3 }");
                 Assert.DoesNotContain("report.docx", window.Page.WaitFor(MessageType.UPDATE_RESTORE_CURRENT_VIEW).ToString());
+
+                // A folder keeps its number after the erase.
+                int since = window.Page.Count;
+                window.Brain.InitiateRestorePathLookup("{ 'locationNumber': 7 }");
+                Assert.Equal("/Users/me/Pictures", (string)window.Page.WaitFor(MessageType.UPDATE_RESTORE_CURRENT_VIEW, since)["data"]["parentLocation"]["fullPath"]);
             }
         }
 
@@ -215,7 +233,7 @@ namespace Client.Tests
         [Fact]
         public void LicensedDeviceShowsItsCurrentActivity()
         {
-            using (MainWindow window = new MainWindow(Licensed))
+            using (MainWindow window = new MainWindow())
             {
                 window.Brain.SetUiReady();
                 Assert.Equal("Protecting", (string)window.Page.WaitFor(MessageType.SET_CURRENT_ACTIVITY)["data"]["currentActivity"]);

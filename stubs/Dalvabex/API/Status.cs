@@ -5,17 +5,17 @@ using Dalvabex.Client.Infrastructure.Encryption;
 
 namespace Dalvabex.API
 {
-	/// <summary>The device's licence state; each state is distinct.</summary>
+	/// <summary>The device's licence state; Licensed (ClientUI files) and ADSActivated (ZenteVan files) name one state.</summary>
 	public enum LocalDeviceState
 	{
 		NotRegistered,
 		NotFullyConfigured,
 		FullyConfigured,
-		Licensed,
 		RestoreOnly,
 		FraudConfirmed,
 		ADSNotActivated,
 		ADSActivated,
+		Licensed = ADSActivated,
 		ADSSuspended,
 		ADSReset,
 		ADSDeactivated,

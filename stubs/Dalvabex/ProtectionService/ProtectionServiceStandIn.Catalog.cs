@@ -1,6 +1,7 @@
 // Stand-in for the maker's protection service (a separate program), not this product's code: the catalog of
 // backed-up folders and files with their versions, and the file issues. Folders come from the files' paths; location
-// numbers follow the catalog's sorted paths (1, 2, ...; 0 or less asks for the top).
+// numbers follow the catalog's sorted paths as they first appear (1, 2, ...; 0 or less asks for the top), and a path
+// keeps its number.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -27,6 +28,8 @@ namespace Dalvabex.Client.Infrastructure.ProtectionService
             return slash <= 0 ? "/" : path.Substring(0, slash);
         }
 
+        private readonly Dictionary<string, int> _locationNumbers = new Dictionary<string, int>();
+
         /// <summary>The catalog's folders and files, numbered.</summary>
         private List<CatalogEntry> CatalogEntries()
         {
@@ -42,8 +45,8 @@ namespace Dalvabex.Client.Infrastructure.ProtectionService
                 }
             }
             List<CatalogEntry> entries = new List<CatalogEntry>();
-            Dictionary<string, int> numbers = new Dictionary<string, int>();
-            foreach (string path in paths)
+            Dictionary<string, int> numbers = _locationNumbers;
+            foreach (string path in paths.Where(p => !numbers.ContainsKey(p)))
             {
                 numbers[path] = numbers.Count + 1;
             }

@@ -102,7 +102,7 @@ namespace Dalvabex.Client.Infrastructure.ProtectionService
 
         /// <summary>
         /// Sets up at-rest encryption when the state needs it: the state then becomes the file's "afterInitialize"
-        /// (by default initialised).
+        /// (by default CompletedPreviously with AtRestEncryptionSucceeded, the state the client reads as success).
         /// </summary>
         private SimpleStringMessage InitializeEncryption(GetAtRestEncryptionStateOutput currentState)
         {
@@ -112,7 +112,7 @@ namespace Dalvabex.Client.Infrastructure.ProtectionService
             {
                 return new SimpleStringMessage(false, "At-rest encryption needs no set-up: " + initState);
             }
-            JObject after = atRestEncryption["afterInitialize"] as JObject ?? new JObject { { "initState", "InitComplete" }, { "failureReason", "None" } };
+            JObject after = atRestEncryption["afterInitialize"] as JObject ?? new JObject { { "initState", "CompletedPreviously" }, { "failureReason", "AtRestEncryptionSucceeded" } };
             atRestEncryption["initState"] = after["initState"];
             atRestEncryption["failureReason"] = after["failureReason"];
             return new SimpleStringMessage(true, "At-rest encryption set up: " + after["initState"]);

@@ -69,16 +69,18 @@ namespace Dalvabex.Client.Infrastructure.ProtectionService
         private static JobInfo ToJobInfo(JObject job)
         {
             JArray files = job["files"] as JArray ?? new JArray();
+            JobStatus status = job["status"]?.ToObject<JobStatus>() ?? JobStatus.Completed;
             return new JobInfo
             {
                 JobId = (Guid)job["id"],
                 JobType = job["kind"].ToObject<JobType>(),
-                JobStatus = job["status"]?.ToObject<JobStatus>() ?? JobStatus.Completed,
+                JobStatus = status,
                 StartDateTime = (DateTime?)job["startTimeUtc"] ?? DateTime.MinValue,
                 StartTimeUtc = (DateTime?)job["startTimeUtc"] ?? DateTime.MinValue,
                 EndTimeUtc = (DateTime?)job["endTimeUtc"] ?? DateTime.MinValue,
                 NumberOfFiles = files.Count,
-                NumberOfSuccessfullFiles = files.Count(f => f["status"] == null || (string)f["status"] == "Successful" || (string)f["status"] == "SuccessfullyErasedFromServerAndVaultShadow"),
+                // A file with no outcome was done, unless the job was cancelled before it came to it.
+                NumberOfSuccessfullFiles = files.Count(f => (f["status"] == null && status != JobStatus.Canceled) || (string)f["status"] == "Successful" || (string)f["status"] == "SuccessfullyErasedFromServerAndVaultShadow"),
                 NumberOfFailedFiles = files.Count(f => f["status"] != null && (string)f["status"] != "Successful" && (string)f["status"] != "SuccessfullyErasedFromServerAndVaultShadow"),
                 TotalFilesSize = files.Sum(f => (long?)f["size"] ?? 0)
             };

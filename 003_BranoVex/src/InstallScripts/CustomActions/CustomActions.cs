@@ -615,7 +615,7 @@ namespace BranoVex
                 {
                     log.Log("Working directory cleanup failed.", e, null, true);
 
-                    System.IO.StreamWriter sw = new System.IO.StreamWriter(workingDirectory + @"\RemovalIssues.log");
+                    System.IO.StreamWriter sw = new System.IO.StreamWriter(System.IO.Path.Combine(workingDirectory, @"RemovalIssues.log"));
                     sw.Write(e.ToString());
                     sw.Close();
                 }

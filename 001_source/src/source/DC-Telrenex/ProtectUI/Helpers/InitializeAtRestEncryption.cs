@@ -49,6 +49,7 @@ namespace ui.brain.Helpers
 
                 protectionServiceCommunication.InitializeEncryption(loggingContext, _GetAreStateOutput);
                 _GetAreStateCompleted.Reset();
+                _GetAreStateOutput = null;
                 protectionServiceCommunication.GetAtRestEncryptionInitState(loggingContext, new EmptyMessage(), GetAtRestEncryptionStatePostInitCompleted, null);
                 _GetAreStateCompleted.WaitOne(clientPolicySettings.ClientTimeoutWaitForIpcSeconds * 1000);
                 if (_GetAreStateOutput == null)
