@@ -42,10 +42,17 @@ namespace Foundation
 	{
 		public static NSProcessInfo ProcessInfo { get; } = new NSProcessInfo();
 
-		/// <summary>There is no macOS here: the stand-in plays macOS 10.15, a system with WKWebView.</summary>
+		/// <summary>
+		/// There is no macOS here: the stand-in plays the version that ZENTEVAN_MACOS_VERSION gives ("10.13"), by default
+		/// macOS 10.15, a system with WKWebView.
+		/// </summary>
 		public NSOperatingSystemVersion OperatingSystemVersion
 		{
-			get { return new NSOperatingSystemVersion { Major = 10, Minor = 15 }; }
+			get
+			{
+				var version = Version.Parse(Environment.GetEnvironmentVariable("ZENTEVAN_MACOS_VERSION") ?? "10.15");
+				return new NSOperatingSystemVersion { Major = version.Major, Minor = version.Minor };
+			}
 		}
 	}
 

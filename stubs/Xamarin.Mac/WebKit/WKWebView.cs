@@ -1,6 +1,7 @@
 // Stand-in for Xamarin.Mac's WebKit (macOS only; not this product's code): WKWebView and its script message handlers.
-// Loading a file URL is a navigation decided on the main run loop (by the navigation delegate if there is one); once
-// allowed, the page's calls (standard input, see Page) reach the handlers registered under their names.
+// Loading a file URL loads the page on the main run loop (the navigation delegate decides nothing here, as with a
+// delegate that implements no decision method); the page's calls (standard input, see Page) then reach the handlers
+// registered under their names.
 using System;
 using System.Collections.Generic;
 using AppKit;
@@ -22,25 +23,7 @@ namespace WebKit
 
 		public void LoadFileUrl(NSUrl url, NSUrl readAccessUrl)
 		{
-			BeginInvokeOnMainThread(() =>
-			{
-				Action<WKNavigationActionPolicy> decisionHandler = policy =>
-				{
-					if (policy == WKNavigationActionPolicy.Allow)
-					{
-						Page.Load(Configuration.UserContentController.Receive);
-					}
-				};
-				var navigationDelegate = NavigationDelegate as WKNavigationDelegate;
-				if (navigationDelegate == null)
-				{
-					decisionHandler(WKNavigationActionPolicy.Allow);
-				}
-				else
-				{
-					navigationDelegate.DecidePolicy(this, new WKNavigationAction(new NSUrlRequest(url), new WKFrameInfo()), decisionHandler);
-				}
-			});
+			BeginInvokeOnMainThread(() => Page.Load(Configuration.UserContentController.Receive));
 		}
 
 		/// <summary>Writes the script to standard output (the page); the result is unknown, so the handler gets null.</summary>
@@ -105,37 +88,5 @@ namespace WebKit
 
 	public interface IWKNavigationDelegate
 	{
-	}
-
-	public class WKNavigationDelegate : NSObject, IWKNavigationDelegate
-	{
-		public virtual void DecidePolicy(WKWebView webView, WKNavigationAction navigationAction, Action<WKNavigationActionPolicy> decisionHandler)
-		{
-			decisionHandler(WKNavigationActionPolicy.Allow);
-		}
-	}
-
-	public class WKNavigationAction : NSObject
-	{
-		internal WKNavigationAction(NSUrlRequest request, WKFrameInfo targetFrame)
-		{
-			Request = request;
-			TargetFrame = targetFrame;
-		}
-
-		public NSUrlRequest Request { get; }
-
-		/// <summary>The frame the navigation happens in; null when it opens a new window.</summary>
-		public WKFrameInfo TargetFrame { get; }
-	}
-
-	public class WKFrameInfo : NSObject
-	{
-	}
-
-	public enum WKNavigationActionPolicy
-	{
-		Cancel = 0,
-		Allow = 1
 	}
 }

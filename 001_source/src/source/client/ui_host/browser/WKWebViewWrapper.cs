@@ -12,7 +12,8 @@ using WebKit;
 namespace mac.browser
 {
 	/// <summary>
-	/// Wraps the WKWebView (Mojave and up). The page calls the brain through a BrainWkScriptMessageHandler registered under the name of each brain method it can call.
+	/// Wraps the WKWebView (Mojave and up). The page calls the brain through a BrainWkScriptMessageHandler registered under the name of each brain method it can call;
+	/// a NoRedirectWebPolicyDelegate is its navigation delegate.
 	/// </summary>
 	public class WKWebViewWrapper : IWebViewWrapper
 	{
@@ -22,10 +23,11 @@ namespace mac.browser
 
 		private List<string> _handlerNames = new List<string>();
 
-		private NSUrl _pageUrl;
+		private IBrain _brain;
 
 		public WKWebViewWrapper(CGRect frame, IBrain brain, NSViewResizingMask mask)
 		{
+			_brain = brain;
 			var configuration = new WKWebViewConfiguration();
 			_userContentController = configuration.UserContentController;
 
@@ -44,7 +46,6 @@ namespace mac.browser
 
 			_webView = new WKWebView(frame, configuration);
 			_webView.AutoresizingMask = mask;
-			_webView.NavigationDelegate = new NoRedirectNavigationDelegate(this);
 		}
 
 		public NSView NSView
@@ -62,13 +63,14 @@ namespace mac.browser
 			using (var methodLogging = new MethodLogging(loggingContext, "WKWebViewWrapper.InitWindow"))
 			{
 				methodLogging.Log(LogLevel.Debug, "Page calls go to " + _handlerNames.Count + " brain methods");
+				_webView.NavigationDelegate = new NoRedirectWebPolicyDelegate(loggingContext, _brain);
 			}
 		}
 
 		public void LoadUrl(string url)
 		{
-			_pageUrl = PageUrl(url);
-			_webView.LoadFileUrl(_pageUrl, NSUrl.FromFilename(System.IO.Path.GetDirectoryName(_pageUrl.Path)));
+			var pageUrl = PageUrl(url);
+			_webView.LoadFileUrl(pageUrl, NSUrl.FromFilename(System.IO.Path.GetDirectoryName(pageUrl.Path)));
 		}
 
 		public void Dispose()
@@ -92,37 +94,6 @@ namespace mac.browser
 				return NSUrl.FromFilename(url);
 			}
 			return new NSUrl(NSUrl.FromFilename(url.Substring(0, hash)).AbsoluteString + url.Substring(hash));
-		}
-
-		/// <summary>
-		/// Keeps the page in place: it may move within itself (its routes), navigation elsewhere is refused and links opening a new window go to the default browser.
-		/// </summary>
-		private class NoRedirectNavigationDelegate : WKNavigationDelegate
-		{
-			private WKWebViewWrapper _wrapper;
-
-			public NoRedirectNavigationDelegate(WKWebViewWrapper wrapper)
-			{
-				_wrapper = wrapper;
-			}
-
-			public override void DecidePolicy(WKWebView webView, WKNavigationAction navigationAction, Action<WKNavigationActionPolicy> decisionHandler)
-			{
-				var url = navigationAction.Request.Url;
-				if (navigationAction.TargetFrame == null)
-				{
-					NSWorkspace.SharedWorkspace.OpenUrl(url);
-					decisionHandler(WKNavigationActionPolicy.Cancel);
-				}
-				else if (_wrapper._pageUrl != null && url.AbsoluteString.Split('#')[0] == _wrapper._pageUrl.AbsoluteString.Split('#')[0])
-				{
-					decisionHandler(WKNavigationActionPolicy.Allow);
-				}
-				else
-				{
-					decisionHandler(WKNavigationActionPolicy.Cancel);
-				}
-			}
 		}
 	}
 }
