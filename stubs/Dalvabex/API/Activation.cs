@@ -21,10 +21,6 @@ namespace Dalvabex.API
 	/// <summary>Who asks to be activated: company, machine, activation code and activation server URL.</summary>
 	public class ActivationIdentity
 	{
-		public ActivationIdentity()
-		{
-		}
-
 		public ActivationIdentity(Guid companyId, string machineName, string activationCode, string activationUrl)
 		{
 			CompanyId = companyId;
@@ -42,10 +38,6 @@ namespace Dalvabex.API
 	/// <summary>What the activation server knows of the device before it is activated.</summary>
 	public class ActivationInformation
 	{
-		public ActivationInformation()
-		{
-		}
-
 		public ActivationInformation(DatabaseDeviceStatus databaseDeviceStatus, ActivationEscrowMethod activationEscrowMethod,
 			ActivationReturnCodes activationReturnCodes, string publicKey, string escrowedData, bool passphraseAccepted, byte[] activationToken)
 		{
@@ -65,10 +57,6 @@ namespace Dalvabex.API
 
 	public class ActivationInput
 	{
-		public ActivationInput()
-		{
-		}
-
 		public ActivationInput(ActivationIdentity activationIdentity, ActivationInformation activationInformation, string passphrase)
 		{
 			ActivationIdentity = activationIdentity;
@@ -83,10 +71,6 @@ namespace Dalvabex.API
 
 	public class ActivationOutcome
 	{
-		public ActivationOutcome()
-		{
-		}
-
 		public ActivationOutcome(ActivationReturnCodes activationReturnCodes)
 		{
 			ActivationReturnCodes = activationReturnCodes;
@@ -97,10 +81,6 @@ namespace Dalvabex.API
 
 	public class DeviceHasBeenProvisionedInput
 	{
-		public DeviceHasBeenProvisionedInput()
-		{
-		}
-
 		public DeviceHasBeenProvisionedInput(bool refreshFromServer)
 		{
 		}
@@ -109,10 +89,6 @@ namespace Dalvabex.API
 
 	public class DeviceHasBeenProvisionedOutput
 	{
-		public DeviceHasBeenProvisionedOutput()
-		{
-		}
-
 		public DeviceHasBeenProvisionedOutput(ActivationConfiguration activationConfiguration, ActivationReturnCodes activationReturnCodes, bool deviceHasBeenProvisioned)
 		{
 			ActivationConfiguration = activationConfiguration;

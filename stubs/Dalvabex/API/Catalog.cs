@@ -71,10 +71,6 @@ namespace Dalvabex.API
 	/// <summary>Which versions count: those backed up at or before RestoreTimeUtc.</summary>
 	public class PointInTimeRestore
 	{
-		public PointInTimeRestore()
-		{
-		}
-
 		public PointInTimeRestore(DateTime restoreTimeUtc, bool includeDeletedFiles, bool includeFirstInstanceAfterPointInTimeIfNoInstance)
 		{
 			RestoreTimeUtc = restoreTimeUtc;
@@ -95,10 +91,6 @@ namespace Dalvabex.API
 	/// <summary>A date offered for a point-in-time restore.</summary>
 	public class PointInTimeRestoreDate
 	{
-		public PointInTimeRestoreDate()
-		{
-		}
-
 		public PointInTimeRestoreDate(SpecificDateType dateType, DateTime dateUtc, bool includeDeletedFiles, bool includeFirstInstanceAfterPointInTimeIfNoInstance)
 		{
 			DateType = dateType;
@@ -116,10 +108,6 @@ namespace Dalvabex.API
 	/// <summary>Children of one location, from StartIndex, at most MaximumNumberOfFilesOrInstancesToReturn (0: no limit).</summary>
 	public class CatalogLocationQuery
 	{
-		public CatalogLocationQuery()
-		{
-		}
-
 		public CatalogLocationQuery(int locationNumber, LocationType locationType, SortingField sortingField,
 			int maximumNumberOfFilesOrInstancesToReturn, int startIndex, bool includeRemovedFiles, PointInTimeRestore pointInTimeRestore)
 		{
@@ -144,10 +132,6 @@ namespace Dalvabex.API
 	/// <summary>Locations whose name contains SearchText, under SearchLocation (null: everywhere).</summary>
 	public class CatalogSearchQuery
 	{
-		public CatalogSearchQuery()
-		{
-		}
-
 		public CatalogSearchQuery(int maximumNumberOfFilesOrInstancesToReturn, bool includeRemovedFiles, string searchText,
 			CatalogLocation searchLocation, PointInTimeRestore pointInTimeRestore)
 		{
@@ -168,7 +152,6 @@ namespace Dalvabex.API
 	public enum FileIssueCategory
 	{
 		Unknown,
-		AccessDenied,
 		FileInUse,
 	}
 
@@ -192,10 +175,6 @@ namespace Dalvabex.API
 	/// <summary>Issues from StartIndex, at most MaximumNumberOfIssues, only the actionable ones if ActionableOnly.</summary>
 	public class IssueListQuery
 	{
-		public IssueListQuery()
-		{
-		}
-
 		public IssueListQuery(int startIndex, int maximumNumberOfIssues, bool actionableOnly)
 		{
 			StartIndex = startIndex;
@@ -222,28 +201,18 @@ namespace Dalvabex.API
 
 	public class FileIssueNumberAction
 	{
-		public FileIssueNumberAction()
-		{
-		}
-
 		public FileIssueNumberAction(int issueNumber, int fileLocationNumber, FileIssueAction action)
 		{
 			IssueNumber = issueNumber;
-			FileLocationNumber = fileLocationNumber;
 			Action = action;
 		}
 
 		public int IssueNumber { get; set; }
-		public int FileLocationNumber { get; set; }
 		public FileIssueAction Action { get; set; }
 	}
 
 	public class FileIssueActionMessage
 	{
-		public FileIssueActionMessage()
-		{
-		}
-
 		public FileIssueActionMessage(FileIssueNumberAction[] actions)
 		{
 			Actions = actions;

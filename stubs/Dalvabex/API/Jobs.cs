@@ -76,7 +76,6 @@ namespace Dalvabex.API
 
 	public enum ScanStatus
 	{
-		NotScanned,
 		Scanned,
 	}
 
@@ -101,10 +100,6 @@ namespace Dalvabex.API
 	/// <summary>Activity of the given type between two times, at most MaximumNumberOfEntries of each kind.</summary>
 	public class ActivityRequestMessage
 	{
-		public ActivityRequestMessage()
-		{
-		}
-
 		public ActivityRequestMessage(ActivityType activityType, JobStatus jobStatus,
 			DateTime startTimeUtc, DateTime endTimeUtc, int maximumNumberOfEntries)
 		{
@@ -125,7 +120,6 @@ namespace Dalvabex.API
 	public enum QueryOutcome
 	{
 		Succeeded,
-		Failed,
 	}
 
 	public class ActivityMessage
@@ -141,10 +135,6 @@ namespace Dalvabex.API
 	/// <summary>Files of one job (or backup run), from StartIndex, at most MaximumNumberOfFiles.</summary>
 	public class JobFileListQuery
 	{
-		public JobFileListQuery()
-		{
-		}
-
 		public JobFileListQuery(Guid jobId, int startIndex, int maximumNumberOfFiles)
 		{
 			JobId = jobId;
@@ -305,20 +295,14 @@ namespace Dalvabex.Common.Infrastructure.Messaging.Restore
 	/// <summary>A selected catalog location and where and how to restore (or erase) it.</summary>
 	public class LocationSelection
 	{
-		public LocationSelection()
-		{
-		}
-
 		public LocationSelection(int locationNumber, LocationType locationType, bool selected)
 		{
 			LocationNumber = locationNumber;
 			LocationType = locationType;
-			Selected = selected;
 		}
 
 		public int LocationNumber { get; set; }
 		public LocationType LocationType { get; set; }
-		public bool Selected { get; set; }
 		public string AlternateLocation { get; set; } = string.Empty;
 		public string AlternateLocationPostFix { get; set; } = string.Empty;
 		public FileReplacementRules FileReplacementRules { get; set; }
@@ -370,10 +354,6 @@ namespace Dalvabex.Common.Infrastructure.Messaging.Restore
 
 	public class VerifyServiceCanWriteToLocationInput
 	{
-		public VerifyServiceCanWriteToLocationInput()
-		{
-		}
-
 		public VerifyServiceCanWriteToLocationInput(string pathToWrite)
 			: this(pathToWrite, true)
 		{
@@ -398,10 +378,6 @@ namespace Dalvabex.Common.Infrastructure.Messaging.Restore
 
 	public class VerifyServiceCanWriteToLocationOutput
 	{
-		public VerifyServiceCanWriteToLocationOutput()
-		{
-		}
-
 		public VerifyServiceCanWriteToLocationOutput(bool serviceCanWrite, ServiceCannotWriteReasons reason)
 		{
 			ServiceCanWrite = serviceCanWrite;

@@ -22,10 +22,6 @@ namespace Dalvabex.API
 
 	public class MessageResponse
 	{
-		public MessageResponse()
-		{
-		}
-
 		public MessageResponse(MessageOutcome messageOutcome, string information)
 		{
 			MessageOutcome = messageOutcome;
@@ -48,10 +44,6 @@ namespace Dalvabex.API
 
 	public class SimpleStringMessage
 	{
-		public SimpleStringMessage()
-		{
-		}
-
 		public SimpleStringMessage(bool success, string value)
 		{
 			Success = success;
@@ -65,10 +57,6 @@ namespace Dalvabex.API
 	/// <summary>Names a job.</summary>
 	public class IdentityMessage
 	{
-		public IdentityMessage()
-		{
-		}
-
 		public IdentityMessage(Guid id)
 		{
 			Id = id;
@@ -80,10 +68,6 @@ namespace Dalvabex.API
 	/// <summary>The answer to a job submission.</summary>
 	public class SubmissionResult
 	{
-		public SubmissionResult()
-		{
-		}
-
 		public SubmissionResult(bool success, Guid jobId)
 		{
 			Success = success;
@@ -103,10 +87,6 @@ namespace Dalvabex.Common.Infrastructure.Messaging
 
 	public class SimpleOutputMessage
 	{
-		public SimpleOutputMessage()
-		{
-		}
-
 		public SimpleOutputMessage(bool success)
 		{
 			Success = success;
@@ -118,10 +98,6 @@ namespace Dalvabex.Common.Infrastructure.Messaging
 	/// <summary>The user's proxies.</summary>
 	public class ProxyContextMessage
 	{
-		public ProxyContextMessage()
-		{
-		}
-
 		public ProxyContextMessage(WebProxyItem[] proxies)
 		{
 			Proxies = proxies;

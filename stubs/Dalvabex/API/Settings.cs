@@ -46,15 +46,14 @@ namespace Dalvabex.API
 	}
 
 	/// <summary>
-	/// One user policy setting: its default (from policy), its runtime value (what applies now), whether the device user
-	/// may change it and whether the runtime value was set by the user.
+	/// One user policy setting: its default (from policy), its runtime value (what applies now) and whether the device user
+	/// may change it.
 	/// </summary>
 	public class UserPolicySetting
 	{
 		public string Name { get; set; }
 		public UserSettingPolicyType PolicyType { get; set; }
 		public bool DeviceChangable { get; set; }
-		public bool UserModified { get; set; }
 		public bool BooleanRuntimeSetting { get; set; }
 		public bool BooleanDefault { get; set; }
 		public string StringRuntimeSetting { get; set; }
@@ -71,7 +70,6 @@ namespace Dalvabex.API
 				Name = name,
 				PolicyType = UserSettingPolicyType.Software,
 				DeviceChangable = deviceChangable,
-				UserModified = userModified,
 				BooleanRuntimeSetting = runtimeSetting,
 				BooleanDefault = defaultSetting,
 			};
@@ -84,7 +82,6 @@ namespace Dalvabex.API
 				Name = name,
 				PolicyType = UserSettingPolicyType.StringLiteral,
 				DeviceChangable = deviceChangable,
-				UserModified = userModified,
 				StringRuntimeSetting = runtimeSetting,
 				StringDefault = defaultSetting,
 			};
@@ -98,7 +95,6 @@ namespace Dalvabex.API
 				Name = name,
 				PolicyType = UserSettingPolicyType.Numeric,
 				DeviceChangable = deviceChangable,
-				UserModified = userModified,
 				LongRuntimeSetting = runtimeSetting,
 				LongDefault = defaultSetting,
 				LongMinimum = minimum,
@@ -158,10 +154,6 @@ namespace Dalvabex.API
 	/// <summary>Asks for the named settings.</summary>
 	public class GetUserPolicySettingInput
 	{
-		public GetUserPolicySettingInput()
-		{
-		}
-
 		public GetUserPolicySettingInput(string[] settingNames)
 		{
 		}
@@ -171,10 +163,6 @@ namespace Dalvabex.API
 	/// <summary>Asks for a configuration document by category and name (e.g. "Policy", "PersonalBackup").</summary>
 	public class GetConfigurationInput
 	{
-		public GetConfigurationInput()
-		{
-		}
-
 		public GetConfigurationInput(string category, string name)
 		{
 			Category = category;
@@ -197,10 +185,6 @@ namespace Dalvabex.API
 
 	public class GetConfigurationOutput
 	{
-		public GetConfigurationOutput()
-		{
-		}
-
 		public GetConfigurationOutput(GetConfigurationStatus status, string configuration)
 		{
 			Status = status;
@@ -213,10 +197,6 @@ namespace Dalvabex.API
 
 	public class SaveConfigurationInput
 	{
-		public SaveConfigurationInput()
-		{
-		}
-
 		public SaveConfigurationInput(string category, string name, string configuration)
 		{
 			Category = category;
@@ -239,10 +219,6 @@ namespace Dalvabex.API
 
 	public class SaveConfigurationOutput
 	{
-		public SaveConfigurationOutput()
-		{
-		}
-
 		public SaveConfigurationOutput(SaveConfigurationStatus status)
 		{
 			Status = status;

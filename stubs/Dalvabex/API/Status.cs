@@ -160,9 +160,7 @@ namespace Dalvabex.API
 	public enum ProcessingAspect
 	{
 		None = 0,
-		ScanFiles = 1,
 		StoreFilesInCache = 2,
-		UploadFiles = 4,
 	}
 
 	public class DeviceLevelIssue

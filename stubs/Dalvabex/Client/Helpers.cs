@@ -106,17 +106,15 @@ namespace Dalvabex.Client.Infrastructure
 	/// <summary>The native SQLite library that the client's databases need.</summary>
 	public static class SqliteHelper
 	{
-		public static bool SqliteIsAvailable { get; private set; }
-
 		/// <summary>Looks for the SQLite library beside the client and logs when it is missing.</summary>
 		public static void EnsureThatSqliteDllIsAvailable(LoggingContext loggingContext)
 		{
 			using (var methodLogging = new MethodLogging(loggingContext, "SqliteHelper.EnsureThatSqliteDllIsAvailable"))
 			{
 				string folder = Path.GetDirectoryName(typeof(SqliteHelper).Assembly.Location);
-				SqliteIsAvailable = File.Exists(Path.Combine(folder, "sqlite3.dll")) || File.Exists(Path.Combine(folder, "libsqlite3.dylib"))
+				bool sqliteIsAvailable = File.Exists(Path.Combine(folder, "sqlite3.dll")) || File.Exists(Path.Combine(folder, "libsqlite3.dylib"))
 					|| File.Exists(Path.Combine(folder, "libsqlite3.so"));
-				if (!SqliteIsAvailable)
+				if (!sqliteIsAvailable)
 				{
 					methodLogging.Log(LogLevel.Warning, "SQLite library not found beside the client", folder);
 				}
@@ -133,14 +131,11 @@ namespace Dalvabex.Client.Infrastructure
 
 namespace Dalvabex.Client.Infrastructure.Logging
 {
-	/// <summary>Whether log lines may also go to the SQLite log (the stand-in logs to its text file only).</summary>
+	/// <summary>Whether log lines may also go to the SQLite log: the stand-in logs to its text file only, so nothing follows from it.</summary>
 	public static class SqliteLogProvider
 	{
-		public static bool SqliteLoggingPermitted { get; private set; }
-
 		public static void PermitSqliteLogging(bool permit)
 		{
-			SqliteLoggingPermitted = permit;
 		}
 	}
 }

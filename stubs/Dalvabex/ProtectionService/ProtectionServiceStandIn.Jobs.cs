@@ -242,7 +242,7 @@ namespace Dalvabex.Client.Infrastructure.ProtectionService
             JObject job = Activity(jobIdentity.Id);
             if (job == null || (string)job["status"] != JobStatus.SubmissionPending.ToString())
             {
-                return Tuple.Create(new MessageResponse(MessageOutcome.FailureInvalid, "No submitted job " + jobIdentity.Id + "."), new SimpleStringMessage(true, string.Empty));
+                return Tuple.Create(new MessageResponse(MessageOutcome.FailureInvalid, "No submitted job " + jobIdentity.Id + "."), new SimpleStringMessage(false, string.Empty));
             }
             JobType jobType = job["kind"].ToObject<JobType>();
             if (jobType == JobType.Vaulterase)
@@ -264,7 +264,7 @@ namespace Dalvabex.Client.Infrastructure.ProtectionService
             JObject job = Activity(jobIdentity.Id);
             if (job == null)
             {
-                return Tuple.Create(new MessageResponse(MessageOutcome.FailureInvalid, "No job " + jobIdentity.Id + "."), new SimpleStringMessage(true, string.Empty));
+                return Tuple.Create(new MessageResponse(MessageOutcome.FailureInvalid, "No job " + jobIdentity.Id + "."), new SimpleStringMessage(false, string.Empty));
             }
             if ((string)job["status"] == JobStatus.SubmissionPending.ToString())
             {
@@ -277,7 +277,7 @@ namespace Dalvabex.Client.Infrastructure.ProtectionService
             }
             if ((string)job["status"] == JobStatus.Completed.ToString())
             {
-                return Tuple.Create(new MessageResponse(MessageOutcome.FailureInvalid, "The job has ended."), new SimpleStringMessage(true, jobIdentity.Id.ToString()));
+                return Tuple.Create(new MessageResponse(MessageOutcome.FailureInvalid, "The job has ended."), new SimpleStringMessage(false, jobIdentity.Id.ToString()));
             }
             job["status"] = JobStatus.Canceled.ToString();
             job["endTimeUtc"] = DateTime.UtcNow;

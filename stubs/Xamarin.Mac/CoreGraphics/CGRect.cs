@@ -6,14 +6,11 @@ namespace CoreGraphics
 		public CGRect(double x, double y, double width, double height)
 		{
 			X = x;
-			Y = y;
 			Width = width;
 			Height = height;
 		}
 
 		public double X { get; }
-
-		public double Y { get; }
 
 		public double Width { get; }
 
