@@ -45,18 +45,17 @@ namespace Dalvabex.Client.Infrastructure.ProtectionService
                 }
             }
             List<CatalogEntry> entries = new List<CatalogEntry>();
-            Dictionary<string, int> numbers = _locationNumbers;
-            foreach (string path in paths.Where(p => !numbers.ContainsKey(p)))
+            foreach (string path in paths.Where(p => !_locationNumbers.ContainsKey(p)))
             {
-                numbers[path] = numbers.Count + 1;
+                _locationNumbers[path] = _locationNumbers.Count + 1;
             }
             foreach (string path in paths)
             {
                 int parent;
-                numbers.TryGetValue(ParentPath(path), out parent);
+                _locationNumbers.TryGetValue(ParentPath(path), out parent);
                 entries.Add(new CatalogEntry
                 {
-                    Number = numbers[path],
+                    Number = _locationNumbers[path],
                     ParentNumber = parent,
                     Path = path,
                     Name = path.Substring(path.LastIndexOf('/') + 1),

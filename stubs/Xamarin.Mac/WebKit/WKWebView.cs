@@ -2,7 +2,6 @@
 // Loading a file URL loads the page on the main run loop (the navigation delegate decides nothing here, as with a
 // delegate that implements no decision method); the page's calls (standard input, see Page) then reach the handlers
 // registered under their names.
-using System;
 using System.Collections.Generic;
 using AppKit;
 using CoreGraphics;

@@ -2,7 +2,6 @@ using AppKit;
 using CoreGraphics;
 using Dalvabex.Common.Infrastructure;
 using Foundation;
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
