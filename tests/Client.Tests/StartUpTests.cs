@@ -105,6 +105,7 @@ namespace Client.Tests
         private class Puppet : IBrainPuppet
         {
             private readonly List<BaseBrainUIMessage> _messages = new List<BaseBrainUIMessage>();
+            private readonly Dictionary<MessageType, int> _returned = new Dictionary<MessageType, int>();
 
             public List<BaseBrainUIMessage> Messages
             {
@@ -118,16 +119,25 @@ namespace Client.Tests
                 return payload;
             }
 
-            /// <summary>Waits for the next message of a type and returns its payload.</summary>
+            /// <summary>Waits for the next message of a type that no earlier wait returned and returns its payload.</summary>
             public string WaitFor(MessageType type)
             {
-                int seen = Messages.Count(m => m.MessageType == type);
+                int returned;
+                _returned.TryGetValue(type, out returned);
                 DateTime end = DateTime.UtcNow.AddSeconds(10);
-                while (Messages.Count(m => m.MessageType == type) == seen && DateTime.UtcNow < end)
+                while (Messages.Count(m => m.MessageType == type) == returned && DateTime.UtcNow < end)
                 {
                     Thread.Sleep(20);
                 }
-                return Messages.Count(m => m.MessageType == type) > seen ? Payload(type) : string.Empty;
+                BaseBrainUIMessage message = Messages.Where(m => m.MessageType == type).Skip(returned).FirstOrDefault();
+                if (message == null)
+                {
+                    return string.Empty;
+                }
+                _returned[type] = returned + 1;
+                string payload = null;
+                message.SendPayload(p => payload = p);
+                return payload;
             }
 
             public bool RequireCloseConfirmation { get { return true; } }
