@@ -114,8 +114,13 @@ namespace Client.Tests
 
             public string Payload(MessageType type)
             {
+                return Payload(Messages.Last(m => m.MessageType == type));
+            }
+
+            private static string Payload(BaseBrainUIMessage message)
+            {
                 string payload = null;
-                Messages.Last(m => m.MessageType == type).SendPayload(p => payload = p);
+                message.SendPayload(p => payload = p);
                 return payload;
             }
 
@@ -135,9 +140,7 @@ namespace Client.Tests
                     return string.Empty;
                 }
                 _returned[type] = returned + 1;
-                string payload = null;
-                message.SendPayload(p => payload = p);
-                return payload;
+                return Payload(message);
             }
 
             public bool RequireCloseConfirmation { get { return true; } }
