@@ -81,6 +81,34 @@ namespace BranoVex.Tests
 		}
 
 		[Fact]
+		public void ReadRegistrySettings_WithoutAPreviousBrandAndBuild_ReadsTheRest()
+		{
+			string key = "ZenteVanTest" + Guid.NewGuid().ToString("N");
+			using (RegistryKey rk = Registry.LocalMachine.CreateSubKey("Software\\" + key))
+			{
+				rk.SetValue("INSTALLDIR", @"C:\Program Files\ZenteVan\");
+				rk.SetValue("WORKINGDIR", @"C:\ProgramData\ZENTEVAN\");
+				rk.SetValue("INSTALLDESKTOPSHORTCUT", "1");
+				rk.SetValue("CREATESTARTMENUSHORTCUT", "1");
+				rk.SetValue("DRIVE", "C:");
+				rk.SetValue("PREVSTARTMENUAPPFOLDER", "");
+			}
+			try
+			{
+				Session session = new Session("REGISTRYKEY=" + key, "CURRBRAND=ZenteVan", "BUILDNUM=1234");
+
+				Assert.Equal(ActionResult.Success, CustomActions.ReadRegistrySettings(session));
+				Assert.Equal("0", session["CHANGEOFBRAND"]);
+				Assert.Equal("", session["SAMEBUILDFOUND"]);
+				Assert.Equal(@"C:\ProgramData\ZENTEVAN\Service", session["WORKINGSERVICEDIR"]);
+			}
+			finally
+			{
+				Registry.LocalMachine.DeleteSubKeyTree("Software\\" + key);
+			}
+		}
+
+		[Fact]
 		public void CheckBoxSwitcher_ClearsAnUncheckedBoxAndChecksTheOther()
 		{
 			Session session = new Session("INSTALLDESKTOPSHORTCUT=0", "ALTINSTALLDESKTOPSHORTCUT=1");
@@ -133,6 +161,13 @@ namespace BranoVex.Tests
 			Assert.Equal(ActionResult.Success, CustomActions.CleanupWorkingDirectory(Deferred("LOG=" + Log, "WORKINGSHAREDDIR=" + Path.Combine(working, "Shared"))));
 			Assert.False(Directory.Exists(working));
 			Assert.Contains("Working directory deleted successfully.", File.ReadAllText(Log));
+		}
+
+		[Fact]
+		public void CleanupWorkingDirectory_OfAMissingDirectory_Succeeds()
+		{
+			Assert.Equal(ActionResult.Success, CustomActions.CleanupWorkingDirectory(Deferred("LOG=" + Log, "WORKINGSHAREDDIR=" + Path.Combine(dir, "ZENTEVAN", "Shared"))));
+			Assert.Contains("Working directory cleanup failed.", File.ReadAllText(Log));
 		}
 
 		// The deferred data is read past a host key that Windows gives (system drive and WMI): here the action gets that far.

@@ -33,6 +33,19 @@ namespace Client.Tests
         }
 
         [Fact]
+        public void SettingsFallBackToTheirDefaultsWhileTheServiceIsDown()
+        {
+            using (MainWindow window = new MainWindow())
+            {
+                window.StopService();
+                window.Brain.GetSettings();
+                JToken settings = window.Page.WaitFor(MessageType.SET_SETTINGS_AND_DEFAULTS)["data"];
+                Assert.Equal("02:00", (string)settings["scheduledStartTime"]);
+                Assert.Equal("05:00", (string)settings["scheduledEndTime"]);
+            }
+        }
+
+        [Fact]
         public void ProxyIsSavedAndShownAgain()
         {
             using (MainWindow window = new MainWindow())
@@ -65,6 +78,16 @@ namespace Client.Tests
                 int since = window.Page.Count;
                 window.Brain.DeleteCategory("{ 'categoryName': 'Spreadsheets' }");
                 Assert.DoesNotContain("Spreadsheets", window.Page.WaitFor(MessageType.SET_PROTECT_SET, since).ToString());
+            }
+        }
+
+        [Fact]
+        public void ProtectionSetIsShownWithoutAnEnterprisePolicy()
+        {
+            using (MainWindow window = new MainWindow(state => ((JObject)state["policies"]).Remove("EnterpriseBackup")))
+            {
+                window.Brain.SetUiReady();
+                Assert.Contains("All Files", window.Page.WaitFor(MessageType.SET_PROTECT_SET)?.ToString());
             }
         }
 
@@ -164,6 +187,22 @@ namespace Client.Tests
         }
 
         [Fact]
+        public void RestoreStartedWhileTheServiceIsDownIsRefused()
+        {
+            using (MainWindow window = new MainWindow())
+            {
+                window.Brain.CreateRestoreJob("{ 'catalogLocations': [" + Report + "], 'restoreLocation': '" + window.Home + "', 'restoreToOriginalLocation': false }");
+                Assert.Equal("AllGood", (string)window.Page.WaitFor(MessageType.SET_RESTORE_JOB_CONFIRMATION)["data"]["confirmationType"]);
+
+                window.StopService();
+                int since = window.Page.Count;
+                window.Brain.StartRestore("{ 'confirmed': true }");
+                Assert.Equal("RestoreTaskSummary_AREInitFailed_CannotRestoreErrorDialog", (string)window.Page.WaitFor(MessageType.SET_RESTORE_JOB_CONFIRMATION,
+                    since, a => (string)a["data"]["confirmationType"] == "Error")?["data"]["errorMessage"]);
+            }
+        }
+
+        [Fact]
         public void FileIssuesAreListedAndResolved()
         {
             using (MainWindow window = new MainWindow())
@@ -175,6 +214,24 @@ namespace Client.Tests
                 int since = window.Page.Count;
                 window.Brain.ResolveFileIssues("{ 'resolutionType': 'Ignore', 'filesWithIssues': [ { 'issueNumber': " + issue["issueNumber"] + ", 'fileLocationNumber': -1 } ] }");
                 Assert.Empty(window.Page.WaitFor(MessageType.UPDATE_FILE_ISSUES, since)["data"]["files"]);
+            }
+        }
+
+        [Fact]
+        public void FileIssueErrorIsShownForTheFailedActionOnly()
+        {
+            using (MainWindow window = new MainWindow(state => ((JArray)state["fileIssues"]).Add(JObject.Parse("{ 'path': '/Users/me/Documents/held.key', 'category': 'FileInUse', 'actionable': false }"))))
+            {
+                window.Brain.InitiateFileIssuesLookup("{ 'includeAllFiles': true }");
+                Assert.NotNull(window.Page.WaitFor(MessageType.UPDATE_FILE_ISSUES));
+
+                int since = window.Page.Count;
+                window.Brain.ResolveFileIssues("{ 'resolutionType': 'Ignore', 'filesWithIssues': [ { 'issueNumber': 2, 'fileLocationNumber': -1 } ] }");
+                Assert.Equal("ViewIssues_PerformActions_NotAllPerformed", (string)window.Page.WaitFor(MessageType.UPDATE_FILE_ISSUES, since)["data"]["errorMessage"]);
+
+                since = window.Page.Count;
+                window.Brain.ResolveFileIssues("{ 'resolutionType': 'Ignore', 'filesWithIssues': [ { 'issueNumber': 1, 'fileLocationNumber': -1 } ] }");
+                Assert.Equal("", (string)window.Page.WaitFor(MessageType.UPDATE_FILE_ISSUES, since)["data"]["errorMessage"]);
             }
         }
 

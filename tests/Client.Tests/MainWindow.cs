@@ -56,6 +56,20 @@ namespace Client.Tests
             get { return _directory; }
         }
 
+        /// <summary>Takes the protection service down, as its state file says, and waits until the client sees it.</summary>
+        public void StopService()
+        {
+            string stateFile = Path.Combine(_directory, "state.json");
+            JObject state = JObject.Parse(File.ReadAllText(stateFile));
+            state["online"] = false;
+            File.WriteAllText(stateFile, state.ToString());
+            DateTime end = DateTime.UtcNow.AddSeconds(10);
+            while (_service.ServerOnlineEvent.WaitOne(0) && DateTime.UtcNow < end)
+            {
+                Thread.Sleep(20);
+            }
+        }
+
         public void Dispose()
         {
             ((IDisposable)Brain).Dispose();

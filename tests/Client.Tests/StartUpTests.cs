@@ -91,6 +91,21 @@ namespace Client.Tests
             Assert.Equal(0, _exitCode);
         }
 
+        [Theory]
+        [InlineData("", "Activation_GetActiveInfoError_NoConnection")]
+        [InlineData("'ActivationUrl': 'activate.example.test', 'CompanyId': '3f2504e0-4f89-11d3-9a0c-0305e82c3301', ", "Activation_GetActivationInfo_AuthenticationError")]
+        public void ActivationErrorReachesThePageWhenNoAddressIsGiven(string activationConfiguration, string error)
+        {
+            string result = null;
+            Start("{ 'device': { 'provisioned': false, 'activationConfiguration': { " + activationConfiguration + "'StartClientPostActivate': false } }, " + Activation + " }", brain =>
+            {
+                brain.SendActivationInfo("{ 'url': '', 'code': 'WRONG-CODE' }");
+                result = _puppet.WaitFor(MessageType.SET_ACTIVATION_INFO_RESULT);
+            });
+
+            Assert.Contains(error, result);
+        }
+
         [Fact]
         public void InitializeAreExitsWithTheServicesEncryptionOutcome()
         {

@@ -94,6 +94,11 @@ namespace BranoVex
                Int32 bufferSize,
                ref Int32 bytesNeeded);
 
+        /*
+          DLLImport for CloseServiceHandle
+         */
+        [DllImport("advapi32.dll")]
+        private static extern bool CloseServiceHandle(IntPtr handle);
 
         public struct ServiceInfo
         {
@@ -118,53 +123,63 @@ namespace BranoVex
                 throw new System.NullReferenceException("ServiceName must contain a valid service name.");
 
             IntPtr scmHandle = OpenSCManager(".", null, (int)SCManagerAccess.GENERIC_ALL);
-            if (scmHandle.ToInt32() <= 0)
+            if (scmHandle == IntPtr.Zero)
                 throw new System.ComponentModel.Win32Exception();
             IntPtr serviceHandle = OpenService(scmHandle, ServiceName, (int)ServiceAccess.QUERY_CONFIG);
 
-            if (serviceHandle.ToInt32() <= 0)
+            if (serviceHandle == IntPtr.Zero)
             {
                 int lastErr = Marshal.GetLastWin32Error();
+                CloseServiceHandle(scmHandle);
                 throw new System.NullReferenceException(string.Format("Last Error: {0}", lastErr));
             }
             int bytesNeeded = 5;
             QueryServiceConfigStruct queryServiceConfigStruct = default(QueryServiceConfigStruct);
             IntPtr queryConfigStructPtr = Marshal.AllocCoTaskMem(0);
-
-            // Check for the required size of memory
-            if (QueryServiceConfig(serviceHandle, queryConfigStructPtr, 0, ref bytesNeeded) == 0 && bytesNeeded == 0)
+            try
             {
-                throw new System.ComponentModel.Win32Exception();
+                // Check for the required size of memory
+                if (QueryServiceConfig(serviceHandle, queryConfigStructPtr, 0, ref bytesNeeded) == 0 && bytesNeeded == 0)
+                {
+                    throw new System.ComponentModel.Win32Exception();
+                }
+                // allocate the memory using the bytesNeeded, return only if the call succeeds
+                queryConfigStructPtr = Marshal.ReAllocCoTaskMem(queryConfigStructPtr, bytesNeeded);
+                if (QueryServiceConfig(serviceHandle, queryConfigStructPtr, bytesNeeded, ref bytesNeeded) == 0)
+                {
+                    throw new System.ComponentModel.Win32Exception();
+                }
+
+                queryServiceConfigStruct.binaryPathName = IntPtr.Zero;
+                queryServiceConfigStruct.dependencies = IntPtr.Zero;
+                queryServiceConfigStruct.displayName = IntPtr.Zero;
+                queryServiceConfigStruct.loadOrderGroup = IntPtr.Zero;
+                queryServiceConfigStruct.startName = IntPtr.Zero;
+                queryServiceConfigStruct = (QueryServiceConfigStruct)Marshal.PtrToStructure(queryConfigStructPtr, typeof(QueryServiceConfigStruct));
+
+                ServiceInfo serviceInfo = default(ServiceInfo);
+                serviceInfo.binaryPathName = Marshal.PtrToStringAuto(queryServiceConfigStruct.binaryPathName);
+                // the dependencies are a double-null-terminated list: read every name, keeping the \0 after each
+                int dependenciesLength = 0;
+                while (queryServiceConfigStruct.dependencies != IntPtr.Zero && Marshal.ReadInt16(queryServiceConfigStruct.dependencies, dependenciesLength * 2) != 0)
+                    dependenciesLength += Marshal.PtrToStringUni(queryServiceConfigStruct.dependencies + dependenciesLength * 2).Length + 1;
+                serviceInfo.dependencies = dependenciesLength == 0 ? Marshal.PtrToStringAuto(queryServiceConfigStruct.dependencies) : Marshal.PtrToStringUni(queryServiceConfigStruct.dependencies, dependenciesLength);
+                serviceInfo.displayName = Marshal.PtrToStringAuto(queryServiceConfigStruct.displayName);
+                serviceInfo.loadOrderGroup = Marshal.PtrToStringAuto(queryServiceConfigStruct.loadOrderGroup);
+                serviceInfo.startName = Marshal.PtrToStringAuto(queryServiceConfigStruct.startName);
+                serviceInfo.errorControl = queryServiceConfigStruct.errorControl;
+                serviceInfo.serviceType = queryServiceConfigStruct.serviceType;
+                serviceInfo.startType = queryServiceConfigStruct.startType;
+                serviceInfo.tagID = queryServiceConfigStruct.tagID;
+
+                return serviceInfo;
             }
-            // allocate the memory using the bytesNeeded, return only if the call succeeds
-            queryConfigStructPtr = Marshal.AllocCoTaskMem(bytesNeeded);
-            if (QueryServiceConfig(serviceHandle, queryConfigStructPtr, bytesNeeded, ref bytesNeeded) == 0)
+            finally
             {
-                throw new System.ComponentModel.Win32Exception();
+                Marshal.FreeCoTaskMem(queryConfigStructPtr);
+                CloseServiceHandle(serviceHandle);
+                CloseServiceHandle(scmHandle);
             }
-
-            queryServiceConfigStruct.binaryPathName = IntPtr.Zero;
-            queryServiceConfigStruct.dependencies = IntPtr.Zero;
-            queryServiceConfigStruct.displayName = IntPtr.Zero;
-            queryServiceConfigStruct.loadOrderGroup = IntPtr.Zero;
-            queryServiceConfigStruct.startName = IntPtr.Zero;
-            queryServiceConfigStruct = (QueryServiceConfigStruct)Marshal.PtrToStructure(queryConfigStructPtr, typeof(QueryServiceConfigStruct));
-
-            ServiceInfo serviceInfo = default(ServiceInfo);
-            serviceInfo.binaryPathName = Marshal.PtrToStringAuto(queryServiceConfigStruct.binaryPathName);
-            serviceInfo.dependencies = Marshal.PtrToStringAuto(queryServiceConfigStruct.dependencies);
-            serviceInfo.displayName = Marshal.PtrToStringAuto(queryServiceConfigStruct.displayName);
-            serviceInfo.loadOrderGroup = Marshal.PtrToStringAuto(queryServiceConfigStruct.loadOrderGroup);
-            serviceInfo.startName = Marshal.PtrToStringAuto(queryServiceConfigStruct.startName);
-            serviceInfo.errorControl = queryServiceConfigStruct.errorControl;
-            serviceInfo.serviceType = queryServiceConfigStruct.serviceType;
-            serviceInfo.startType = queryServiceConfigStruct.startType;
-            serviceInfo.tagID = queryServiceConfigStruct.tagID;
-
-            Marshal.FreeCoTaskMem(queryConfigStructPtr);
-
-            return serviceInfo;
-
         }
 
         /*
@@ -193,20 +208,27 @@ namespace BranoVex
             Username = @".\" + Username;
 
             IntPtr scmHandle = OpenSCManager(".", null, (int)SCManagerAccess.GENERIC_ALL); // Needed to open a service?s SCM 
-            if (scmHandle.ToInt32() <= 0)
+            if (scmHandle == IntPtr.Zero)
                 throw new System.ComponentModel.Win32Exception();
             IntPtr serviceHandle = OpenService(scmHandle, ServiceName, (int)ServiceAccess.CHANGE_CONFIG); // Needed to change the config for the service
+            try
+            {
+                // throw an error if function failed/service is locked etc
+                if (serviceHandle == IntPtr.Zero)
+                    throw new System.ComponentModel.Win32Exception();
 
-            // throw an error if function failed/service is locked etc
-            if (serviceHandle.ToInt32() <= 0)
-                throw new System.ComponentModel.Win32Exception();
-
-            // change the configuration of the service using the information obtained in the previous call.
-            if (ChangeServiceConfig(serviceHandle, serviceInfo.serviceType,
-                serviceInfo.startType, serviceInfo.errorControl, serviceInfo.binaryPathName,
-                serviceInfo.loadOrderGroup, (IntPtr)IntPtr.Zero, serviceInfo.dependencies,
-                Username, Password, serviceInfo.displayName) == 0)
-                throw new System.ComponentModel.Win32Exception();
+                // change the configuration of the service using the information obtained in the previous call.
+                if (ChangeServiceConfig(serviceHandle, serviceInfo.serviceType,
+                    serviceInfo.startType, serviceInfo.errorControl, serviceInfo.binaryPathName,
+                    serviceInfo.loadOrderGroup, (IntPtr)IntPtr.Zero, serviceInfo.dependencies,
+                    Username, Password, serviceInfo.displayName) == 0)
+                    throw new System.ComponentModel.Win32Exception();
+            }
+            finally
+            {
+                CloseServiceHandle(serviceHandle);
+                CloseServiceHandle(scmHandle);
+            }
         }
     }
 }

@@ -71,11 +71,11 @@ namespace BranoVex
             ref int use);
 
         [DllImport("advapi32.dll", SetLastError = true, PreserveSig = true)]
-        private static extern long LsaAddAccountRights(
+        private static extern UInt32 LsaAddAccountRights(
             IntPtr PolicyHandle,
             IntPtr AccountSid,
             LSA_UNICODE_STRING[] UserRights,
-            long CountOfRights
+            UInt32 CountOfRights
         );
 
         [DllImport("advapi32")]
@@ -85,10 +85,10 @@ namespace BranoVex
         private static extern bool IsValidSid(IntPtr pSid);
 
         [DllImport("advapi32.dll", PreserveSig = true)]
-        private static extern long LsaClose(IntPtr ObjectHandle);
+        private static extern UInt32 LsaClose(IntPtr ObjectHandle);
 
         [DllImport("advapi32.dll")]
-        private static extern ulong LsaNtStatusToWinError(long status);
+        private static extern UInt32 LsaNtStatusToWinError(UInt32 status);
 
         #endregion
 
@@ -173,10 +173,11 @@ namespace BranoVex
                                 mLog.Log($"LsaAddAccountRights for privilege '{privilegeName}' succeeded");
                             }
 
+                            Marshal.FreeHGlobal(userRights[0].Buffer);
                             LsaClose(hPolicy);
                         }
-                        FreeSid(sid);
                     }
+                    Marshal.FreeHGlobal(sid);
                 }
                 catch (Exception exc)
                 {

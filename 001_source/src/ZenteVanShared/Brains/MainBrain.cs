@@ -534,8 +534,10 @@ namespace ui.brain.Brains
                 {
                     methodLogging.Log(LogLevel.Warning, "CancelJob returned with an error.", "MessageOutcome = " + messageResponse.MessageOutcome);
                 }
-
-                this._vaultEraseJobId = Guid.Empty;
+                else
+                {
+                    this._vaultEraseJobId = Guid.Empty;
+                }
                 this.InvokeAction(loggingContext, new SetAllowVaultEraseMessage() { Allowed = this.VaultEraseProcessingState != ProcessingState.Processing });
             }
         }

@@ -146,7 +146,7 @@ namespace ui.brain.StateHelpers
 
                         foreach (CatalogLocation folder in rootLocationCatalogLocations)
                         {
-                            if (filesystemCatalogLocation.FullPath.StartsWith(System.IO.Path.Combine(folder.FullPath, folder.Name)))
+                            if (filesystemCatalogLocation.FullPath.StartsWith(System.IO.Path.Combine(folder.FullPath, folder.Name) + System.IO.Path.DirectorySeparatorChar))
                             {
                                 filesystemCatalogLocations.RemoveAt(index);
                                 break;

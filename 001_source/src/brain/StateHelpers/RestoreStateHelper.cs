@@ -448,6 +448,10 @@ namespace ui.brain.StateHelpers
                             ValidateRestoreLocation(loggingContext, (string)callerState);
                         }
                     }
+                    else
+                    {
+                        SendSelectFolderError(loggingContext, "RestoreTaskSummary_CannotRestoreToLocationError_Message");
+                    }
                 }
                 catch (Exception e)
                 {

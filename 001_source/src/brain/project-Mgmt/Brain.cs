@@ -128,7 +128,7 @@ namespace ui.brain.Brains
                     this._code = data["code"].ToString().Trim();
 
                     StringBuilder urlWithProtocol = new StringBuilder();
-                    if (this._url != string.Empty)
+                    if (!string.IsNullOrEmpty(this._url))
                     {
                         if (!_url.StartsWith("http", StringComparison.InvariantCultureIgnoreCase))
                         {
@@ -209,7 +209,7 @@ namespace ui.brain.Brains
                     // If the policy is silent and there is no dynamic url then we will move to passhprase mode. The frontend will determine to do this.
                     // If there is a url or a company id in the manifest, then retrieving activation info is the only attempt to call the CC
                     // and we do not want to display an error.
-                    if (!string.IsNullOrEmpty(this._activationConfiguration.ActivationUrl) && this._activationConfiguration.CompanyId != Guid.Empty)
+                    if (this._isSilent && !string.IsNullOrEmpty(this._activationConfiguration.ActivationUrl) && this._activationConfiguration.CompanyId != Guid.Empty)
                     {
                         // If we get here, we have already left the UI in the expectation of silently activating the device
                         return;

@@ -443,7 +443,7 @@ namespace ui.brain.StateHelpers
                 {
                     lock (_settingsPolicyLockObject)
                     {
-                        _settingsPolicy = ParseUserPolicySettingsList(loggingContext, policyList);
+                        _settingsPolicy = ParseUserPolicySettingsList(loggingContext, policyList ?? new UserPolicySettingList());
                         _settingsPolicy.ScannerIntervalChoices 
                             = new ScannerIntervalChoices(loggingContext,
                             _settingsPolicy.ScannerIntervalMinutes);
@@ -529,8 +529,8 @@ namespace ui.brain.StateHelpers
                         information.Append(", Information = " + messageResponse.Information);
                         information.AppendLine(", ErrorCode = " + messageResponse.ErrorCode);
                         information.Append("SimpleStringMessage.success = " +
-                            output.Success.ToString());
-                        information.AppendLine("SimpleStringMessage.value = " + output.Value);
+                            output?.Success.ToString());
+                        information.AppendLine("SimpleStringMessage.value = " + output?.Value);
 
                         methodLogging.Log(LogLevel.Diagnostic, "SaveUserSettings completed.",
                             information.ToString());

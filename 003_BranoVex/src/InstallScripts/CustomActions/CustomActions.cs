@@ -250,14 +250,14 @@ namespace BranoVex
                         log.Log(string.Format("WORKINGDIR: {0}", session["WORKINGDIR"]));
 
                         // the desktop shortcut choice is stored in a flag with a specific name
-                        string valueString = rk.GetValue("INSTALLDESKTOPSHORTCUT").ToString();
+                        string valueString = rk.GetValue("INSTALLDESKTOPSHORTCUT", "").ToString();
                         log.Log(string.Format("INSTALLDESKTOPSHORTCUT: {0}", StringHelper(valueString)));
                         if (!string.IsNullOrEmpty(valueString))
                         {
                             session["ALTINSTALLDESKTOPSHORTCUT"] = valueString;
                         }
 
-                        valueString = rk.GetValue("CREATESTARTMENUSHORTCUT").ToString();
+                        valueString = rk.GetValue("CREATESTARTMENUSHORTCUT", "").ToString();
                         log.Log(string.Format("CREATESTARTMENUSHORTCUT: {0}", StringHelper(valueString)));
                         if (!string.IsNullOrEmpty(valueString))
                         {
@@ -281,7 +281,7 @@ namespace BranoVex
 
                         // The Start Menu directory is STARTMENUAPPFOLDER, while 
                         // we read the previous value in PREVSTARTMENUAPPFOLDER
-                        string valueString2 = rk.GetValue("PREVSTARTMENUAPPFOLDER").ToString();
+                        string valueString2 = rk.GetValue("PREVSTARTMENUAPPFOLDER", "").ToString();
                         log.Log(string.Format("PREVSTARTMENUAPPFOLDER: {0}", StringHelper(valueString2)));
                         if (!string.IsNullOrEmpty(valueString2))
                         {
@@ -291,7 +291,7 @@ namespace BranoVex
                         // Check whether brand has changed.
 
                         // And we read the previous brand in PREVBRAND
-                        string valueString3 = rk.GetValue("PREVBRAND").ToString();
+                        string valueString3 = rk.GetValue("PREVBRAND", "").ToString();
                         log.Log(string.Format("PREVBRAND: {0}", StringHelper(valueString3)));
 
                         // If brand has changed, alternate CHANGEOFBRAND =1, 
@@ -314,7 +314,7 @@ namespace BranoVex
                         // See if the build has changed. We'll store the build num in the install and
                         // if it is the same we can skip copying files. Might speed up an a reinstall or
                         // upgrade of the same build.
-                        string valueString4 = rk.GetValue("BUILDINSTALLED").ToString();
+                        string valueString4 = rk.GetValue("BUILDINSTALLED", "").ToString();
                         log.Log(string.Format("BUILDINSTALLED: {0}", StringHelper(valueString4)));
 
                         if (!string.IsNullOrEmpty(valueString4) && (string.Compare(session["BUILDNUM"], valueString4) == 0))
@@ -322,6 +322,7 @@ namespace BranoVex
                                 session["SAMEBUILDFOUND"] = "true";
                         }
                     }
+                    rk.Close();
                 }
                 return status;
             }
@@ -615,9 +616,12 @@ namespace BranoVex
                 {
                     log.Log("Working directory cleanup failed.", e, null, true);
 
-                    System.IO.StreamWriter sw = new System.IO.StreamWriter(System.IO.Path.Combine(workingDirectory, @"RemovalIssues.log"));
-                    sw.Write(e.ToString());
-                    sw.Close();
+                    if (System.IO.Directory.Exists(workingDirectory))
+                    {
+                        System.IO.StreamWriter sw = new System.IO.StreamWriter(System.IO.Path.Combine(workingDirectory, @"RemovalIssues.log"));
+                        sw.Write(e.ToString());
+                        sw.Close();
+                    }
                 }
 
                 return ActionResult.Success;
@@ -1655,9 +1659,12 @@ namespace BranoVex
                 {
                     log.Log("Cannot able to delete the UI Directory", e, null, true);
 
-                    using (StreamWriter sw = new StreamWriter(Path.Combine(strUIDirectory,@"RemovalIssues.log")))
+                    if (Directory.Exists(strUIDirectory))
                     {
-                        sw.Write(e.ToString());
+                        using (StreamWriter sw = new StreamWriter(Path.Combine(strUIDirectory,@"RemovalIssues.log")))
+                        {
+                            sw.Write(e.ToString());
+                        }
                     }
                     return ActionResult.Failure;
                 }
@@ -1715,7 +1722,6 @@ namespace BranoVex
                                     pnotifier.Kill();
                                     log.Log("ShutdownProcesses ended up having to call Kill to remove DCNotifier");
                                 }
-                                pipeClient.Close();
                             }
                             catch (Exception e)
                             {
@@ -1733,6 +1739,11 @@ namespace BranoVex
                             {
                                 log.Log("We were not able to create the namedpipe to the DCNotifier, but killing the DCNotifier process had an issue.", e, null, true);
                             }
+                        }
+
+                        if (pipeClient != null)
+                        {
+                            pipeClient.Close();
                         }
                     }
                 }

@@ -76,6 +76,7 @@ namespace ui.brain.StateHelpers
                     _protectionService.DeviceHasBeenProvisionedOutput.LastActivationUrl,
                     _protectionService.DeviceHasBeenProvisionedOutput.ClientVersion,
                     ResourceHelper.GetResourceString(StringNames.DalvabexWebsiteUrl));
+                deviceHasBeenProvisioned.ShowVisitWebsiteButton = showVisitWebSiteLinks;
 
                 if (File.Exists(filePath))
                 {
@@ -88,8 +89,6 @@ namespace ui.brain.StateHelpers
                     log.Log(LogLevel.Warning, "Unexpected exception loading 'End User License Agreement.rtf' file: File not found", "Path: " + filePath);
                     throw new ApplicationException("'End User License Agreement.rtf' file not found at location: " + filePath);
                 }
-
-                deviceHasBeenProvisioned.ShowVisitWebsiteButton = showVisitWebSiteLinks;
             }
             catch (Exception e)
             {

@@ -132,7 +132,7 @@ namespace ui.brain.StateHelpers
                                         {
                                             lastBackupBeforeActivation = resultDate;
                                         }
-                                        else if(date.DateUtc > lastBackupBeforeActivation.DateUtc)
+                                        else if(truncatedDateUtc > lastBackupBeforeActivation.DateUtc)
                                         {
                                             lastBackupBeforeActivation = resultDate;
                                         }
@@ -163,6 +163,7 @@ namespace ui.brain.StateHelpers
             catch (Exception ex)
             {
                 log.LogException(LogLevel.Error, "Unexepected exception ocurred during " + log.MethodContext, ex);
+                ConfirmRestorabilityMessage.SendNotRestorableMessage(loggingContext, _brain, string.Empty, string.Empty);
             }
         }
         #endregion

@@ -410,6 +410,7 @@ namespace ui.brain.StateHelpers
                                     brainPolicyValueChanged = true;
                                 }
                                 lockObj.SelfManagedPolicy = true;
+                                lockObj.HybridManagedPolicy = false;
                                 _brain.GetUserPolicyConfiguration(LoggingContext.DefaultContext, new GetConfigurationInput("Policy", "PersonalBackup"), GetPersonalPolicyCompleted, null); // This will in time update the protection set properly
                             }
                             else if (hybridManagedPolicy)

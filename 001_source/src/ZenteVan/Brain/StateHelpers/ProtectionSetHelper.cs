@@ -135,7 +135,7 @@ namespace ui.brain.StateHelpers
 
 		private void RemoveDisabledCategories(BackupPolicy personalBackupPolicy, FileCategories personalFileCategories)
 		{
-            if (_enterpriseBackupPolicy.DisabledWellKnownCategories == null) 
+            if (_enterpriseBackupPolicy?.DisabledWellKnownCategories == null) 
                 return;
 
             var disabledCategories = _enterpriseBackupPolicy.DisabledWellKnownCategories
@@ -696,7 +696,7 @@ namespace ui.brain.StateHelpers
         // Class to hold protection rules info while retrieving policy
         private class PolicyRetrivalHelper
         {
-            public FileCategories EnterpriseFileCategories;
+            public FileCategories EnterpriseFileCategories = new FileCategories(null, false);
             public FileCategories CombinedFileCategories;
             public ProtectionRules ProtectionRules;
             public BackupPolicy EnterpriseBackupPolicy;

@@ -17,7 +17,7 @@ namespace ui.brain.Messages
         if (!string.IsNullOrEmpty(LastRestoreMessage))
         {
           d["lastRestoreMessage"] = LastRestoreMessage;
-          d["lastRestoreEndTime"] = LastRestoreEndTime.Value.ToString("o");
+          d["lastRestoreEndTime"] = LastRestoreEndTime?.ToString("o");
         }
         m["data"] = d;
         return m;

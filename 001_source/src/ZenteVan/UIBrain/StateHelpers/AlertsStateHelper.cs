@@ -643,8 +643,12 @@ namespace ui.brain.StateHelpers
                 ResourceHelper.GetLocalisedContextMenusAndNotifications(notificationDefinition, _brain.CurrentClientStatus.DeviceId, _brain.CurrentUserNotificationEvents,false, out localizedContextMenuItems, out localizedNotificationMessages);
                 _currentNotificationMessagesList = localizedNotificationMessages;
            }
-            catch
+            catch (Exception ex)
             {
+                using (MethodLogging methodLogging = new MethodLogging(loggingContext, "AlertsStateHelper.ResetNotifications"))
+                {
+                    methodLogging.LogException(LogLevel.Warning, ex);
+                }
             }
             if (!fromConstructor)
             {
@@ -694,7 +698,7 @@ namespace ui.brain.StateHelpers
                 msgID = ResourceHelper.GetResourceString(StringNames.Catalog_Error_Internal);
             }
 
-            alertsMessage.Alerts.Add(new Alert() { Message = msgID });
+            alertsMessage.Alerts.Add(new Alert() { Message = msgID, IsTranslatable = false });
         }
 
         void DisplayUpdateAvailableRow(SetAlertsStateMessage alertsMessage)

@@ -282,6 +282,10 @@ namespace ui.brain.StateHelpers
                                     }
                                 }
                             }
+                            else
+                            {
+                                message = null;
+                            }
                         }
                         else
                         {
@@ -303,7 +307,10 @@ namespace ui.brain.StateHelpers
                     {
                         try
                         {
-                            _brain.InvokeAction(context, message);
+                            if (message != null)
+                            {
+                                _brain.InvokeAction(context, message);
+                            }
                         }
                         catch
                         {
@@ -483,7 +490,7 @@ namespace ui.brain.StateHelpers
 
                         lock (_filesWithIssuesRequestLockObject)
                         {
-                            lastFilesWithIssuesResponse = _lastFilesWithIssuesRequest;
+                            lastFilesWithIssuesResponse = (JObject)_lastFilesWithIssuesRequest?.DeepClone();
                         }
 
                         if (fileIssueActionResultMessage.ActionsPerformed == false)

@@ -341,7 +341,7 @@ namespace mac
             {
                 try
                 {
-                    Process process = new Process { StartInfo = new ProcessStartInfo { FileName = url } };
+                    using Process process = new Process { StartInfo = new ProcessStartInfo { FileName = url } };
                     process.Start();
                 }
                 catch (Exception ex)
@@ -374,7 +374,7 @@ namespace mac
         {
             string AppName = ResourceHelper.GetResourceString(StringNames.ApplicationName_0);
             string applicationPath = "/Applications/" + AppName + ".app";
-            Process process = new Process { StartInfo = new ProcessStartInfo { FileName = applicationPath } };
+            using Process process = new Process { StartInfo = new ProcessStartInfo { FileName = applicationPath } };
             process.Start();
         }
 
@@ -719,8 +719,8 @@ namespace mac
             {
                 try
                 {
-                    string updatePackagePath = "/Library/Application\\\\\\\\ Support/ZenteVan/Shared/Updater.pkg";
-                    Process process = new Process();
+                    string updatePackagePath = "/Library/Application\\\\ Support/ZenteVan/Shared/Updater.pkg";
+                    using Process process = new Process();
                     // /usr/sbin/installer Updater.pkg "-target /Applications". -pkg to match what the Client.UpgradeProcessHandler uses
                     string processCommand = "-e 'do shell script \"sudo installer -pkg ";
                     processCommand += updatePackagePath;

@@ -86,6 +86,9 @@ namespace ui.brain.StateHelpers
                 {
                     string requestString = restoreOrVaultEraseRequest == null ? string.Empty : restoreOrVaultEraseRequest.ToString();
                     submitRestoreLogging.LogException(LogLevel.Warn, "Exception while trying to submit a restore request.  Can't proceed.", requestString, exception);
+                    // The event is reset once the request is built: set it again so that later submits and commits are not blocked
+                    if (restoreOrVaultEraseRequest != null)
+                        _jobSubmittedEvent.Set();
                     SetRestoreJobConfirmationMessage.SendJobCreationConfirmationError(loggingContext, brain, "RestoreTaskSummary_SubmissionError");
                 }
             }
@@ -319,9 +322,10 @@ namespace ui.brain.StateHelpers
 
                     BeginCommitStages(loggingContext, restoreStageArgs);
                 }
-                catch
+                catch (Exception exception)
                 {
-                    SetRestoreJobConfirmationMessage.SendJobCreationConfirmationError(loggingContext, brain, "");                    
+                    commitRestoreLogging.LogException(LogLevel.Error, "Exception while trying to commit a restore request.", exception);
+                    SetRestoreJobConfirmationMessage.SendJobCreationConfirmationError(loggingContext, brain, "RestoreTaskSummary_SubmissionError");
                 }
             }
         }
@@ -393,6 +397,10 @@ namespace ui.brain.StateHelpers
                         {
                             CommitRestoreStage2(loggingContext, args);
                         }
+                    }
+                    else
+                    {
+                        SetRestoreJobConfirmationMessage.SendJobCreationConfirmationError(loggingContext, args.Brain, "RestoreTaskSummary_AREInitFailed_CannotRestoreErrorDialog");
                     }
                 }
                 catch (Exception exception)

@@ -264,6 +264,7 @@ namespace ui.brain
                                                 {
                                                         string detail = string.Format("Unable to get current rule set. Status = {0}", output.Status);
                                                         methodLogging.Log(LogLevel.Error, "Failure to get configuration information.", detail);
+                                                        _getPersonalPolicyCallCompleted.Set();
                                                         return;
                                                 }
                                         }
@@ -301,6 +302,7 @@ namespace ui.brain
                                 catch (Exception exception)
                                 {
                                          methodLogging.LogException(LogLevel.Error, "Exception while trying to get policy configuration", exception);
+                                         _getPersonalPolicyCallCompleted.Set();
                                 }
                         }
                 }

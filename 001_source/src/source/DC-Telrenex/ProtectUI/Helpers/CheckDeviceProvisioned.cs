@@ -101,6 +101,7 @@ namespace ui.brain.Helpers
                 {
                     ml.LogException(LogLevel.Error, "Exception handling the completion of a DeviceHasBeenProvisioned call.", ex);
                     _hasBeenProvsionedOutcome = null;
+                    _hasBeenProvisionedCallCompleted.Set();
                 }
             }
         }

@@ -44,6 +44,7 @@ namespace ui.brain.Helpers
                     String msg = ResourceHelper.GetResourceString(StringNames.AREInit_CompletedByAnotherProcess);
                     ml.Log(LogLevel.Info, msg);
                     returnCode= 0;
+                    return returnCode;
                 }
 
 

@@ -56,9 +56,10 @@ namespace ui.brain.Helpers
         {
             using (MethodLogging ml = new MethodLogging(loggingContext, "Program.InitializeProtectionServiceCommunications"))
             {
+                IProtectionService protectionServiceCommunication = null;
                 try
                 {
-                    IProtectionService protectionServiceCommunication = ProtectionServiceWrapperFactory.GetWrapper(loggingContext);
+                    protectionServiceCommunication = ProtectionServiceWrapperFactory.GetWrapper(loggingContext);
                     UserPolicySettings.InitialiseUserPolicSettingsInstance(loggingContext, protectionServiceCommunication);
                     
                     return protectionServiceCommunication;
@@ -66,6 +67,7 @@ namespace ui.brain.Helpers
                 catch (Exception e)
                 {
                     ml.LogException(LogLevel.Critical, "Unable to initialize communications with Protection Service", e);
+                    protectionServiceCommunication?.Dispose(loggingContext, 2000);
                 }
 
                 return null;
