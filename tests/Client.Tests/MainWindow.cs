@@ -39,7 +39,7 @@ namespace Client.Tests
             LoggingContext loggingContext = new LoggingContext(true, "[Tests]", "MainWindow");
             _service = new ProtectionServiceWrapper(loggingContext);
             _service.ServerOnlineEvent.WaitOne(5000);
-            UserPolicySettings.InitialiseUserPolicSettingsInstance(loggingContext, _service);
+            UserPolicySettings.InitialiseUserPolicySettingsInstance(loggingContext, _service);
             DeviceHasBeenProvisionedOutput provisioned;
             CheckDeviceProvisioned.Go(loggingContext, _service, out provisioned);
             _service.DeviceHasBeenProvisionedOutput = provisioned;

@@ -27,8 +27,8 @@ namespace mac
         /// <param name="message"></param>
         public override void DidReceiveScriptMessage(WebKit.WKUserContentController userContentController, WebKit.WKScriptMessage message)
         {
-            LoggingContext logKonteckst = new LoggingContext(true, LoggingContexts.HYBRID_APP_COMMUNICATION, "MyWkScriptMessageHandler.DidReceiveScriptMessage");
-            using (var log = new MethodLogging(logKonteckst, "BrainWkScriptMessageHandler.DidReceiveScriptMessage"))
+            LoggingContext logContext = new LoggingContext(true, LoggingContexts.HYBRID_APP_COMMUNICATION, "MyWkScriptMessageHandler.DidReceiveScriptMessage");
+            using (var log = new MethodLogging(logContext, "BrainWkScriptMessageHandler.DidReceiveScriptMessage"))
             {
                 var type = _brain.GetType();
                 var method = type.GetMethod(message.Name);

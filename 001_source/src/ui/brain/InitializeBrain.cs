@@ -319,7 +319,7 @@ namespace ui.brain
 
 					_getUserSettingsCallCompleted.Reset();
 
-					if (UserPolicySettings.ResfreshInstance(loggingContext, new RefreshUserPolicySettingListHandler(RefreshUserPolicySettingList), null))
+					if (UserPolicySettings.RefreshInstance(loggingContext, new RefreshUserPolicySettingListHandler(RefreshUserPolicySettingList), null))
 					{
 						_getUserSettingsCallCompleted.WaitOne(clientPolicySetting.ClientTimeoutWaitForIpcSeconds * 1000);
 					}

@@ -11,7 +11,7 @@ namespace ui.brain
         /// </summary>
         /// <param name="context"></param>
         /// <param name="psc"></param>
-        public static void InitialiseUserPolicSettingsInstance(LoggingContext context, IProtectionService psc)
+        public static void InitialiseUserPolicySettingsInstance(LoggingContext context, IProtectionService psc)
         {
             Instance = new UserPolicySettings(context, psc);
         }
@@ -35,7 +35,7 @@ namespace ui.brain
         /// <summary>
         /// Call to refresh the in-memory Instance of this object
         /// </summary>
-        internal static bool ResfreshInstance(LoggingContext loggingContext, RefreshUserPolicySettingListHandler refreshUserPolicySettingListHandler, object userState)
+        internal static bool RefreshInstance(LoggingContext loggingContext, RefreshUserPolicySettingListHandler refreshUserPolicySettingListHandler, object userState)
         {
             var instance = Instance;
             if (instance != null)

@@ -66,15 +66,15 @@ namespace ui.brain.Brains
 
         private void SendAutoConfigMessage(LoggingContext loggingContext)
         {
-            SetActivationAutoConfigMessage autoCongfig = new SetActivationAutoConfigMessage();
-            autoCongfig.ActivationCode = _activationConfiguration.ActivationCode;
-            autoCongfig.UrlSetInAutoConfig = !string.IsNullOrEmpty(_activationConfiguration.ActivationUrl);
+            SetActivationAutoConfigMessage autoConfigMessage = new SetActivationAutoConfigMessage();
+            autoConfigMessage.ActivationCode = _activationConfiguration.ActivationCode;
+            autoConfigMessage.UrlSetInAutoConfig = !string.IsNullOrEmpty(_activationConfiguration.ActivationUrl);
 
 
-            autoCongfig.ActivationUrl = this._activationConfiguration.ActivationUrl;
+            autoConfigMessage.ActivationUrl = this._activationConfiguration.ActivationUrl;
             if (this._hasActivationError)
             {
-                autoCongfig.UrlSetInAutoConfig = false;
+                autoConfigMessage.UrlSetInAutoConfig = false;
             }
 
             // If auto-configuration is successful and activation is done in silent mode, we can proceed to activation
@@ -86,7 +86,7 @@ namespace ui.brain.Brains
                 this.HandleSendActivationInfo(loggingContext, json);
             }
 
-            this.InvokeAction(loggingContext, autoCongfig);
+            this.InvokeAction(loggingContext, autoConfigMessage);
         }
 
         /// <summary>
@@ -319,37 +319,37 @@ namespace ui.brain.Brains
 
         private void SendActivationFailureMessage(LoggingContext loggingContext, Dalvabex.API.ActivationOutcome activationOutcome)
         {
-            SetActivateResultMessage activateResutlMessage = new SetActivateResultMessage() { ActivateResult = ActivateResult.Error, IsReactivation = this._activationInformation.DatabaseDeviceStatus.Equals(DatabaseDeviceStatus.DEVRESET) };
+            SetActivateResultMessage activateResultMessage = new SetActivateResultMessage() { ActivateResult = ActivateResult.Error, IsReactivation = this._activationInformation.DatabaseDeviceStatus.Equals(DatabaseDeviceStatus.DEVRESET) };
             if (activationOutcome == null)
             {
-                activateResutlMessage.Error = "Activation_FinishStageError_GenericError";
+                activateResultMessage.Error = "Activation_FinishStageError_GenericError";
             }
             else
             {
                 switch (activationOutcome.ActivationReturnCodes)
                 {
                     case Dalvabex.API.ActivationReturnCodes.PassphraseMismatch:
-                        activateResutlMessage.Error = "Activation_FinishStageError_PassphraseMismatch";
+                        activateResultMessage.Error = "Activation_FinishStageError_PassphraseMismatch";
                         break;
                     case Dalvabex.API.ActivationReturnCodes.NotInNewNorResetState:
-                        activateResutlMessage.Error = "Activation_FinishStageError_NotInCreatedOrResetState";
+                        activateResultMessage.Error = "Activation_FinishStageError_NotInCreatedOrResetState";
                         break;
                     case Dalvabex.API.ActivationReturnCodes.InvalidDevice:
-                        activateResutlMessage.Error = "Activation_FinishStageError_InvalidDevice";
+                        activateResultMessage.Error = "Activation_FinishStageError_InvalidDevice";
                         break;
                     case Dalvabex.API.ActivationReturnCodes.BadClient:
-                        activateResutlMessage.Error = "Activation_FinishStageError_BadClient";
+                        activateResultMessage.Error = "Activation_FinishStageError_BadClient";
                         break;
                     case Dalvabex.API.ActivationReturnCodes.NoConnectionToActivationServer:
-                        activateResutlMessage.Error = "Activation_GetActiveInfoError_NoConnection";
+                        activateResultMessage.Error = "Activation_GetActiveInfoError_NoConnection";
                         break;
                     default:
-                        activateResutlMessage.Error = "Activation_FinishStageError_GeneralNonUserError";
+                        activateResultMessage.Error = "Activation_FinishStageError_GeneralNonUserError";
                         break;
                 }
             }
 
-            BrainPuppet.InvokeFrontEndAction(loggingContext, activateResutlMessage);
+            BrainPuppet.InvokeFrontEndAction(loggingContext, activateResultMessage);
         }
 
         /// <summary>

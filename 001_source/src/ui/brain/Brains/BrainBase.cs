@@ -294,11 +294,11 @@ namespace ui.brain.Brains
 			{
 				try
 				{
-					var updateConfigHandler = new UpdateConfigMessage(ApplicationLang, OperatingSystem, UserDocumentsLocation,
+					var updateConfigMessage = new UpdateConfigMessage(ApplicationLang, OperatingSystem, UserDocumentsLocation,
 					ResourceHelper.GetResourceString(StringNames.ActiveText), ResourceHelper.GetResourceString(StringNames.ActivatedText),
 					ResourceHelper.GetResourceString(StringNames.NotReadyText), IsCentrallyManagedDevice, IsHybridEnabled);
 
-					BrainPuppet.InvokeFrontEndAction(loggingContext, updateConfigHandler);
+					BrainPuppet.InvokeFrontEndAction(loggingContext, updateConfigMessage);
 				}
 				catch (Exception ex)
 				{
@@ -1804,8 +1804,8 @@ namespace ui.brain.Brains
     /// Called when file download processing information changes.
     /// </summary>
     /// <param name="loggingContext">Logging context</param>
-    /// <param name="uploadProcessingInformation">The current download processing information</param>
-    public virtual void OnDownloadProcessingInformationChanged(LoggingContext loggingContext, TransferProcessingInformation uploadProcessingInformation) { }
+    /// <param name="downloadProcessingInformation">The current download processing information</param>
+    public virtual void OnDownloadProcessingInformationChanged(LoggingContext loggingContext, TransferProcessingInformation downloadProcessingInformation) { }
 
     /// <summary>
     /// Called when file processing state changed.
@@ -1998,9 +1998,9 @@ namespace ui.brain.Brains
 		}
 
 
-		public void UserPolicySetUserProxy(LoggingContext context, WebProxyItem userProxy, CommandCompletedHandler<ProxyContextMessage, SimpleOutputMessage> getUserProxyCompletedHandler, object userState)
+		public void UserPolicySetUserProxy(LoggingContext context, WebProxyItem userProxy, CommandCompletedHandler<ProxyContextMessage, SimpleOutputMessage> setUserProxyCompletedHandler, object userState)
 		{
-			this._protectionService.UserPolicySetUserProxy(context, userProxy, getUserProxyCompletedHandler, userState);
+			this._protectionService.UserPolicySetUserProxy(context, userProxy, setUserProxyCompletedHandler, userState);
 		}
 
 		public void UserPolicyProcessingRuleQuery(LoggingContext context, RuleQueryInput ruleQueryInput, CommandCompletedHandler<RuleQueryInput, RuleQueryOutput> processingRuleQueryCompletedhandler, object userState)
@@ -2033,14 +2033,14 @@ namespace ui.brain.Brains
 			_protectionService.GetRestoreJobFileList(context, fileListQuery, getRestoreJobFileListCompleted, userState);
 		}
 
-		public void GetVaultEraseJobFileList(LoggingContext context, JobFileListQuery fileListQuery, CommandCompletedHandler<JobFileListQuery, VaultEraseJobListMessage> getRestoreJobFileListCompleted, object userState)
+		public void GetVaultEraseJobFileList(LoggingContext context, JobFileListQuery fileListQuery, CommandCompletedHandler<JobFileListQuery, VaultEraseJobListMessage> getVaultEraseJobFileListCompleted, object userState)
 		{
-			_protectionService.GetVaultEraseJobFileList(context, fileListQuery, getRestoreJobFileListCompleted, userState);
+			_protectionService.GetVaultEraseJobFileList(context, fileListQuery, getVaultEraseJobFileListCompleted, userState);
 		}
 
-		public void CancelJob(LoggingContext context, IdentityMessage jobIdentity, CommandCompletedHandler<IdentityMessage, SimpleStringMessage> commitJobForProcessingCompleted, object userState)
+		public void CancelJob(LoggingContext context, IdentityMessage jobIdentity, CommandCompletedHandler<IdentityMessage, SimpleStringMessage> cancelJobCompleted, object userState)
 		{
-			_protectionService.CancelJob(context, jobIdentity, commitJobForProcessingCompleted, userState);
+			_protectionService.CancelJob(context, jobIdentity, cancelJobCompleted, userState);
 		}
 
 		public void CommitJobForProcessing(LoggingContext context, IdentityMessage jobIdentity, CommandCompletedHandler<IdentityMessage, SimpleStringMessage> commitJobForProcessingCompleted, object userState)

@@ -41,7 +41,7 @@ namespace ui.brain.Brains
 
         void OnDeviceIdChanged(LoggingContext loggingContext, object sender, EventArgs e);
 
-        void OnDownloadProcessingInformationChanged(LoggingContext loggingContext, TransferProcessingInformation uploadProcessingInformation);
+        void OnDownloadProcessingInformationChanged(LoggingContext loggingContext, TransferProcessingInformation downloadProcessingInformation);
 
         void OnFileProcessingStateChanged(LoggingContext loggingContext, ProcessingState currentState, ProcessingState previousState);
 

@@ -619,7 +619,7 @@ namespace ui.brain.Brains
             this._alertsStateHelper.OnDeviceIdChanged(loggingContext);
         }
 
-        public override void OnDownloadProcessingInformationChanged(LoggingContext loggingContext, TransferProcessingInformation uploadProcessingInformation)
+        public override void OnDownloadProcessingInformationChanged(LoggingContext loggingContext, TransferProcessingInformation downloadProcessingInformation)
         {
             this._restoreStateHelper.OnDownloadProcessingInformationChanged(loggingContext);
         }

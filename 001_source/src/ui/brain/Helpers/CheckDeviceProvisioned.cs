@@ -15,18 +15,18 @@ namespace ui.brain.Helpers
     public static class CheckDeviceProvisioned
     {
         #region Private
-        private static DeviceHasBeenProvisionedOutput _hasBeenProvsionedOutcome;
+        private static DeviceHasBeenProvisionedOutput _deviceHasBeenProvisionedOutput;
         private static ManualResetEvent _hasBeenProvisionedCallCompleted = new ManualResetEvent(false);
                 
         #endregion Private
 
         #region Public Static Methods
 
-        public static HasBeenProvisionedOutcome Go(LoggingContext loggingContext, ProtectionService.IProtectionService protectionService, out DeviceHasBeenProvisionedOutput hasBeenProvsionedOutcome)
+        public static HasBeenProvisionedOutcome Go(LoggingContext loggingContext, ProtectionService.IProtectionService protectionService, out DeviceHasBeenProvisionedOutput deviceHasBeenProvisionedOutput)
         {
             using (MethodLogging ml = new MethodLogging(loggingContext, "CheckDeviceProvisioned.HasDeviceBeenProvisioned"))
             {
-                hasBeenProvsionedOutcome = null;
+                deviceHasBeenProvisionedOutput = null;
 
                 try
                 {
@@ -34,20 +34,20 @@ namespace ui.brain.Helpers
 
                     DeviceHasBeenProvisionedInput input = new DeviceHasBeenProvisionedInput(false);
 
-                    _hasBeenProvsionedOutcome = null;
+                    _deviceHasBeenProvisionedOutput = null;
                     _hasBeenProvisionedCallCompleted.Reset();
                     protectionService.DeviceHasBeenProvisioned(loggingContext, input, DeviceHasBeenProvisionedCompletedHandler, null);
                     _hasBeenProvisionedCallCompleted.WaitOne(clientPolicySettings.ClientTimeoutWaitForIpcSeconds * 1000);
 
-                    hasBeenProvsionedOutcome = _hasBeenProvsionedOutcome;
+                    deviceHasBeenProvisionedOutput = _deviceHasBeenProvisionedOutput;
 
-                    if ((hasBeenProvsionedOutcome != null) &&
-                        (hasBeenProvsionedOutcome.ActivationReturnCodes == ActivationReturnCodes.Success))
+                    if ((deviceHasBeenProvisionedOutput != null) &&
+                        (deviceHasBeenProvisionedOutput.ActivationReturnCodes == ActivationReturnCodes.Success))
                     {
-                        DalvabexApplication.DeviceId = hasBeenProvsionedOutcome.DeviceId;
-                        return hasBeenProvsionedOutcome.DeviceHasBeenProvisioned ? HasBeenProvisionedOutcome.Provisioned : HasBeenProvisionedOutcome.NotProvisioned;
+                        DalvabexApplication.DeviceId = deviceHasBeenProvisionedOutput.DeviceId;
+                        return deviceHasBeenProvisionedOutput.DeviceHasBeenProvisioned ? HasBeenProvisionedOutcome.Provisioned : HasBeenProvisionedOutcome.NotProvisioned;
                     }
-                    else if (_hasBeenProvsionedOutcome == null)
+                    else if (_deviceHasBeenProvisionedOutput == null)
                     {
                         ml.Log(LogLevel.Error, "Outcome from call to DeviceHasBeenProvisioned is null, which indicates either a timeout or messaging failure.");
                     }
@@ -74,11 +74,11 @@ namespace ui.brain.Helpers
                 {
                     if (messageResponse.MessageOutcome == MessageOutcome.Success)
                     {
-                        _hasBeenProvsionedOutcome = outcome;
+                        _deviceHasBeenProvisionedOutput = outcome;
                     }
                     else
                     {
-                        _hasBeenProvsionedOutcome = null;
+                        _deviceHasBeenProvisionedOutput = null;
 
                         StringBuilder logInfo = new StringBuilder();
                         logInfo.AppendLine("MessageResponse.MessageOutcome is " + messageResponse.MessageOutcome.ToString());
@@ -100,7 +100,7 @@ namespace ui.brain.Helpers
                 catch (Exception ex)
                 {
                     ml.LogException(LogLevel.Error, "Exception handling the completion of a DeviceHasBeenProvisioned call.", ex);
-                    _hasBeenProvsionedOutcome = null;
+                    _deviceHasBeenProvisionedOutput = null;
                     _hasBeenProvisionedCallCompleted.Set();
                 }
             }

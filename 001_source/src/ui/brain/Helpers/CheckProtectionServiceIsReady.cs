@@ -60,7 +60,7 @@ namespace ui.brain.Helpers
                 try
                 {
                     protectionServiceCommunication = ProtectionServiceWrapperFactory.GetWrapper(loggingContext);
-                    UserPolicySettings.InitialiseUserPolicSettingsInstance(loggingContext, protectionServiceCommunication);
+                    UserPolicySettings.InitialiseUserPolicySettingsInstance(loggingContext, protectionServiceCommunication);
                     
                     return protectionServiceCommunication;
                 }

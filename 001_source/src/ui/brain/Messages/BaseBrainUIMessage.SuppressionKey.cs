@@ -9,15 +9,15 @@ namespace ui.brain.Messages
   /// </summary>
   public abstract partial class BaseBrainUIMessage : IBrainUIMessage
   {
-    object _supressionKey;
+    object _suppressionKey;
 
-    public BaseBrainUIMessage(object supressionKey, MessageType messageType) : this(messageType)
+    public BaseBrainUIMessage(object suppressionKey, MessageType messageType) : this(messageType)
     {
-      _supressionKey = supressionKey ?? messageType;
+      _suppressionKey = suppressionKey ?? messageType;
     }
 
-    public object SupressionKey {
-      get => _supressionKey ?? MessageType;
+    public object SuppressionKey {
+      get => _suppressionKey ?? MessageType;
     }
   }
 }

@@ -404,9 +404,9 @@ namespace ui.brain.Messages
             return filePath == "?";
         }
 
-        private string FormatFileStatus(VaultEraseProcessingEntry VaultEraseProcessingEntry)
+        private string FormatFileStatus(VaultEraseProcessingEntry vaultEraseProcessingEntry)
         {
-            switch (VaultEraseProcessingEntry.VaultEraseActionOutcome)
+            switch (vaultEraseProcessingEntry.VaultEraseActionOutcome)
             {
                 case VaultEraseOutcome.SuccessfullyErasedFromServerAndVaultShadow:
                     return "JobDetailsDialog_FileListStatus_Complete";

@@ -8,7 +8,7 @@ namespace ui.brain.Messages
   public interface IBrainUIMessage
   {
     MessageType MessageType { get; }
-    object SupressionKey { get; }
+    object SuppressionKey { get; }
     bool SuppressIfPossible { get; }
     void SendPayload(Action<string> callBack);
   }

@@ -103,8 +103,8 @@ namespace ui.brain.ProtectionService {
       Send(context, "ActivateDevice", activationInput, activateDeviceCompletedHandler, userState);
     }
 
-    public void CancelJob(LoggingContext context, IdentityMessage jobIdentity, CommandCompletedHandler<IdentityMessage, SimpleStringMessage> commitJobForProcessingCompleted, object userState) {
-      Send(context, "CancelJob", jobIdentity, commitJobForProcessingCompleted, userState);
+    public void CancelJob(LoggingContext context, IdentityMessage jobIdentity, CommandCompletedHandler<IdentityMessage, SimpleStringMessage> cancelJobCompleted, object userState) {
+      Send(context, "CancelJob", jobIdentity, cancelJobCompleted, userState);
     }
 
     public void CommitJobForProcessing(LoggingContext context, IdentityMessage jobIdentity, CommandCompletedHandler<IdentityMessage, SimpleStringMessage> commitJobForProcessingCompleted, object userState) {
@@ -143,8 +143,8 @@ namespace ui.brain.ProtectionService {
       Send(context, "GetRestoreJobFileList", fileListQuery, getRestoreJobFileListCompleted, userState);
     }
 
-    public void GetVaultEraseJobFileList(LoggingContext context, JobFileListQuery fileListQuery, CommandCompletedHandler<JobFileListQuery, VaultEraseJobListMessage> getRestoreJobFileListCompleted, object userState) {
-      Send(context, "GetVaultEraseJobFileList", fileListQuery, getRestoreJobFileListCompleted, userState);
+    public void GetVaultEraseJobFileList(LoggingContext context, JobFileListQuery fileListQuery, CommandCompletedHandler<JobFileListQuery, VaultEraseJobListMessage> getVaultEraseJobFileListCompleted, object userState) {
+      Send(context, "GetVaultEraseJobFileList", fileListQuery, getVaultEraseJobFileListCompleted, userState);
     }
 
     public void GetUserPolicyConfiguration(LoggingContext context, GetConfigurationInput getConfigurationInput, CommandCompletedHandler<GetConfigurationInput, GetConfigurationOutput> getConfigurationCompletedhandler, object userState) {
@@ -200,8 +200,8 @@ namespace ui.brain.ProtectionService {
       Send(context, "UserPolicyGetUserProxy", new NoInputMessage(), getUserProxyCompletedHandler, userState);
     }
 
-    public void UserPolicySetUserProxy(LoggingContext context, WebProxyItem userProxy, CommandCompletedHandler<ProxyContextMessage, SimpleOutputMessage> getUserProxyCompletedHandler, object userState) {
-      Send(context, "UserPolicySetUserProxy", new ProxyContextMessage(new WebProxyItem[] { userProxy }), getUserProxyCompletedHandler, userState);
+    public void UserPolicySetUserProxy(LoggingContext context, WebProxyItem userProxy, CommandCompletedHandler<ProxyContextMessage, SimpleOutputMessage> setUserProxyCompletedHandler, object userState) {
+      Send(context, "UserPolicySetUserProxy", new ProxyContextMessage(new WebProxyItem[] { userProxy }), setUserProxyCompletedHandler, userState);
     }
 
     public void UserPolicyProcessingRuleQuery(LoggingContext context, RuleQueryInput ruleQueryInput, CommandCompletedHandler<RuleQueryInput, RuleQueryOutput> processingRuleQueryCompletedhandler, object userState) {
@@ -381,7 +381,7 @@ namespace ui.brain.ProtectionService {
               break;
             case ServiceNotification.PolicySetChanged:
               if (brain != null) {
-                UserPolicySettings.ResfreshInstance(context, (updated, list, state) => brain.OnProcessPolicySetChange(context, updated, list, state), null);
+                UserPolicySettings.RefreshInstance(context, (updated, list, state) => brain.OnProcessPolicySetChange(context, updated, list, state), null);
               }
               break;
             case ServiceNotification.RestoreProcessingState:

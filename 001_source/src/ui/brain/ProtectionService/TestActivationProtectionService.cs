@@ -136,7 +136,7 @@ namespace ui.brain.ProtectionService
          t.Start(args);
       }
 
-      public void CancelJob(LoggingContext context, IdentityMessage jobIdentity, CommandCompletedHandler<IdentityMessage, SimpleStringMessage> commitJobForProcessingCompleted, object userState)
+      public void CancelJob(LoggingContext context, IdentityMessage jobIdentity, CommandCompletedHandler<IdentityMessage, SimpleStringMessage> cancelJobCompleted, object userState)
       {
          throw new NotImplementedException();
       }
@@ -288,7 +288,7 @@ namespace ui.brain.ProtectionService
       {
       }
 
-      public void UserPolicySetUserProxy(LoggingContext context, WebProxyItem userProxy, CommandCompletedHandler<ProxyContextMessage, SimpleOutputMessage> getUserProxyCompletedHandler, object userState)
+      public void UserPolicySetUserProxy(LoggingContext context, WebProxyItem userProxy, CommandCompletedHandler<ProxyContextMessage, SimpleOutputMessage> setUserProxyCompletedHandler, object userState)
       {
          throw new NotImplementedException();
       }
@@ -307,7 +307,7 @@ namespace ui.brain.ProtectionService
       {
       }
 
-      public void GetVaultEraseJobFileList(LoggingContext context, JobFileListQuery fileListQuery, CommandCompletedHandler<JobFileListQuery, VaultEraseJobListMessage> getRestoreJobFileListCompleted, object userState)
+      public void GetVaultEraseJobFileList(LoggingContext context, JobFileListQuery fileListQuery, CommandCompletedHandler<JobFileListQuery, VaultEraseJobListMessage> getVaultEraseJobFileListCompleted, object userState)
       {
       }
 

@@ -486,18 +486,18 @@ namespace ui.brain.StateHelpers
                             method.Log(LogLevel.Warn, "File Issue Action Results:", results.ToString());
                         }
 
-                        JObject lastFilesWithIssuesResponse;
+                        JObject lastFilesWithIssuesRequest;
 
                         lock (_filesWithIssuesRequestLockObject)
                         {
-                            lastFilesWithIssuesResponse = (JObject)_lastFilesWithIssuesRequest?.DeepClone();
+                            lastFilesWithIssuesRequest = (JObject)_lastFilesWithIssuesRequest?.DeepClone();
                         }
 
                         if (fileIssueActionResultMessage.ActionsPerformed == false)
                         {
-                            lastFilesWithIssuesResponse["error"] = "ViewIssues_PerformActions_NotAllPerformed";
+                            lastFilesWithIssuesRequest["error"] = "ViewIssues_PerformActions_NotAllPerformed";
                         }
-                        StartFileIssuesLookup(context, lastFilesWithIssuesResponse);
+                        StartFileIssuesLookup(context, lastFilesWithIssuesRequest);
                     }
                     else
                     {

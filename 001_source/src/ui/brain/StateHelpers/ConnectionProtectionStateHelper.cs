@@ -367,7 +367,7 @@ namespace ui.brain.StateHelpers
                     }
 
                     // Refresh the user policy settings; the handler receives the result.
-                    UserPolicySettings.ResfreshInstance(loggingContext,
+                    UserPolicySettings.RefreshInstance(loggingContext,
                         RefreshUserPolicySettingListHandler, null);
                 }
                 catch (Exception ex)

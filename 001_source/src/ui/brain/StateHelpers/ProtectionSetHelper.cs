@@ -93,7 +93,7 @@ namespace ui.brain.StateHelpers
             {
                 try
                 {
-                    var helper = new PolicyRetrivalHelper();
+                    var helper = new PolicyRetrievalHelper();
 
                     if (messageResponse.MessageOutcome != MessageOutcome.Successful)
                     {
@@ -184,7 +184,7 @@ namespace ui.brain.StateHelpers
             {
                 try
                 {
-                    var helper = (PolicyRetrivalHelper)userState;
+                    var helper = (PolicyRetrievalHelper)userState;
 
                     if (messageResponse.MessageOutcome != MessageOutcome.Successful)
                     {
@@ -227,7 +227,7 @@ namespace ui.brain.StateHelpers
 
                         using (var lockedProtectionRules = new LockedProtectionRules())
                         {
-                            lockedProtectionRules.PolicyRetrivalHelper = helper;
+                            lockedProtectionRules.PolicyRetrievalHelper = helper;
                         }
 
                         SendProtectionRules(loggingContext);
@@ -249,20 +249,20 @@ namespace ui.brain.StateHelpers
 
             using (var lockedProtectionRules = new LockedProtectionRules())
             {
-                if (lockedProtectionRules.PolicyRetrivalHelper.ProtectionRules.CombinedFileCategories != null)
+                if (lockedProtectionRules.PolicyRetrievalHelper.ProtectionRules.CombinedFileCategories != null)
                 {
                     ProtectSet protectSet = null;
-                    foreach (FileCategory fileCategory in lockedProtectionRules.PolicyRetrivalHelper.ProtectionRules.CombinedFileCategories.SortedCategoriesByDisplayName)
+                    foreach (FileCategory fileCategory in lockedProtectionRules.PolicyRetrievalHelper.ProtectionRules.CombinedFileCategories.SortedCategoriesByDisplayName)
                     {
-                        protectSet = GetProtectSet(fileCategory, lockedProtectionRules.PolicyRetrivalHelper, true);
+                        protectSet = GetProtectSet(fileCategory, lockedProtectionRules.PolicyRetrievalHelper, true);
                         protectSets.Add(protectSet);
-                        protectSet = GetProtectSet(fileCategory, lockedProtectionRules.PolicyRetrivalHelper, false);
+                        protectSet = GetProtectSet(fileCategory, lockedProtectionRules.PolicyRetrievalHelper, false);
                         protectSets.Add(protectSet);
                     }
                 }
-                if (lockedProtectionRules.PolicyRetrivalHelper.EnterpriseBackupPolicy is BackupPolicy)
+                if (lockedProtectionRules.PolicyRetrievalHelper.EnterpriseBackupPolicy is BackupPolicy)
                 {
-                    adminProtectSets = GetAdminDefinedRules(loggingContext, lockedProtectionRules.PolicyRetrivalHelper.EnterpriseBackupPolicy);
+                    adminProtectSets = GetAdminDefinedRules(loggingContext, lockedProtectionRules.PolicyRetrievalHelper.EnterpriseBackupPolicy);
 
                 }
             }
@@ -299,9 +299,9 @@ namespace ui.brain.StateHelpers
                         {
                             continue;
                         }
-                        bool protectssetType = categoryRule.BackupRule.Include;
+                        bool include = categoryRule.BackupRule.Include;
                         bool allowOverride = categoryRule.BackupRule.AllowOverride;
-                        ProtectSetType categorySetType = protectssetType ? ProtectSetType.Inclusion : ProtectSetType.Exclusion;
+                        ProtectSetType categorySetType = include ? ProtectSetType.Inclusion : ProtectSetType.Exclusion;
                         ProtectSet protectionSet = adminRuleProtSets.FirstOrDefault(ps => ps.AllowUserOverride == allowOverride && ps.CategoryName == categoryRule.Name && ps.SetType == categorySetType);
                         if (protectionSet == null)
                         {
@@ -326,11 +326,11 @@ namespace ui.brain.StateHelpers
             return adminRuleProtSets;
         }
 
-        private ProtectSet GetProtectSet(FileCategory fileCat, PolicyRetrivalHelper policyRetrivalHelper, bool included)
+        private ProtectSet GetProtectSet(FileCategory fileCat, PolicyRetrievalHelper policyRetrievalHelper, bool included)
         {
 
             bool isActive;
-            IList<string> temporaryLocations = policyRetrivalHelper.ProtectionRules.GetLocationsForSpecificCategory(fileCat.CategoryName, included, !included, out isActive);
+            IList<string> temporaryLocations = policyRetrievalHelper.ProtectionRules.GetLocationsForSpecificCategory(fileCat.CategoryName, included, !included, out isActive);
             if (temporaryLocations.Count == 0)
             {
                 if (fileCat.AllFiles)
@@ -382,7 +382,7 @@ namespace ui.brain.StateHelpers
                     ProtectionRules tempProtectRules = null;
                     using (var lockedProtectionRules = new LockedProtectionRules())
                     {
-                        tempProtectRules = lockedProtectionRules.PolicyRetrivalHelper.ProtectionRules.Clone() as ProtectionRules;
+                        tempProtectRules = lockedProtectionRules.PolicyRetrievalHelper.ProtectionRules.Clone() as ProtectionRules;
                     }
                     foreach (FileCategory cat in tempProtectRules.CombinedFileCategories.CategoryValues)
                     {
@@ -520,7 +520,7 @@ namespace ui.brain.StateHelpers
             // Save within locked protection rules
             using (var lockedProtectionRules = new LockedProtectionRules())
             {
-                lockedProtectionRules.PolicyRetrivalHelper.ProtectionRules = tempProtectRules;
+                lockedProtectionRules.PolicyRetrievalHelper.ProtectionRules = tempProtectRules;
             }
 
             InitAtRestEncryptionIfNecessary(loggingContext);
@@ -538,7 +538,7 @@ namespace ui.brain.StateHelpers
                 {
                     using (var lockedProtectionRules = new LockedProtectionRules())
                     {
-                        ProtectionRules protectRules = lockedProtectionRules.PolicyRetrivalHelper.ProtectionRules;
+                        ProtectionRules protectRules = lockedProtectionRules.PolicyRetrievalHelper.ProtectionRules;
                         string categoryName = data["categoryName"].ToString();
                         FileCategory fileCategory = protectRules.CombinedFileCategories.SortedCategoriesByDisplayName.FirstOrDefault(c => c.CategoryName == categoryName);
                         if (fileCategory != null)
@@ -564,7 +564,7 @@ namespace ui.brain.StateHelpers
         {
             using (var lockedProtectionRules = new LockedProtectionRules())
             {
-                ProtectionRules protectionRules = lockedProtectionRules.PolicyRetrivalHelper.ProtectionRules;
+                ProtectionRules protectionRules = lockedProtectionRules.PolicyRetrievalHelper.ProtectionRules;
 
                 //remove the category and reset the file categories
                 tempProtectRules.CombinedFileCategories.RemoveAFileCategory(fileCategory);
@@ -588,7 +588,7 @@ namespace ui.brain.StateHelpers
                         }
                     }
                     // Save within locked protection rules
-                    lockedProtectionRules.PolicyRetrivalHelper.ProtectionRules = tempProtectRules;
+                    lockedProtectionRules.PolicyRetrievalHelper.ProtectionRules = tempProtectRules;
 
                     InitAtRestEncryptionIfNecessary(loggingContext);
 
@@ -619,7 +619,7 @@ namespace ui.brain.StateHelpers
                 {
                     using (var lockedProtectionRules = new LockedProtectionRules())
                     {
-                        ProtectionRules protRules = lockedProtectionRules.PolicyRetrivalHelper.ProtectionRules.Clone() as ProtectionRules;
+                        ProtectionRules protRules = lockedProtectionRules.PolicyRetrievalHelper.ProtectionRules.Clone() as ProtectionRules;
                         // Accept all changes on the clone copy of protection rules, should there be a failure.
                         protRules.AcceptChanges();
                         BackupPolicy tempBackupPolicy = protRules.ConvertRulesToBackupPolicy();
@@ -657,7 +657,7 @@ namespace ui.brain.StateHelpers
                 {
                     using (var lockedProtectionRules = new LockedProtectionRules())
                     {
-                        ProtectionRules protectRules = lockedProtectionRules.PolicyRetrivalHelper.ProtectionRules;
+                        ProtectionRules protectRules = lockedProtectionRules.PolicyRetrievalHelper.ProtectionRules;
                         _brain.InvokeAction(loggingContext, new SetPolicySaveResultMessage()
                         {
                             MessageOutcome = messageResponse.MessageOutcome,
@@ -694,7 +694,7 @@ namespace ui.brain.StateHelpers
         }
 
         // Class to hold protection rules info while retrieving policy
-        private class PolicyRetrivalHelper
+        private class PolicyRetrievalHelper
         {
             public FileCategories EnterpriseFileCategories = new FileCategories(null, false);
             public FileCategories CombinedFileCategories;
@@ -708,19 +708,19 @@ namespace ui.brain.StateHelpers
         private class LockedProtectionRules : IDisposable
         {
             private static object _lockObject = new object();
-            private static PolicyRetrivalHelper _policyRetrivalHelper;
+            private static PolicyRetrievalHelper _policyRetrievalHelper;
 
             private bool _disposed = false;
 
-            public PolicyRetrivalHelper PolicyRetrivalHelper
+            public PolicyRetrievalHelper PolicyRetrievalHelper
             {
                 get
                 {
-                    return _policyRetrivalHelper;
+                    return _policyRetrievalHelper;
                 }
                 set
                 {
-                    _policyRetrivalHelper = value;
+                    _policyRetrievalHelper = value;
                 }
             }
 

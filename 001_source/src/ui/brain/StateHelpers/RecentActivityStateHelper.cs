@@ -139,9 +139,9 @@ namespace ui.brain.StateHelpers
                     lock (_trackingNumberLockObject)
                     {
 
-                        var activityTrackingObj2 = (ActivityTracking)activityTrackingObj;
+                        var activityTracking = (ActivityTracking)activityTrackingObj;
 
-                        if (activityTrackingObj2.TrackingNumber < _displayedActivityTrackingNumber)
+                        if (activityTracking.TrackingNumber < _displayedActivityTrackingNumber)
                         {
                             // This data is out of date and no longer of interest.
                             return;
@@ -157,7 +157,7 @@ namespace ui.brain.StateHelpers
 
                                 if (activityTrackingObj != null)
                                 {
-                                    logString.AppendFormat("ActivityTrackingNumber = {0}; AutoRefresh = {1}", activityTrackingObj2.TrackingNumber, activityTrackingObj2.AutoRefresh);
+                                    logString.AppendFormat("ActivityTrackingNumber = {0}; AutoRefresh = {1}", activityTracking.TrackingNumber, activityTracking.AutoRefresh);
                                 }
                                 else
                                 {
@@ -180,7 +180,7 @@ namespace ui.brain.StateHelpers
                         }
                         else if (Enabled == true)
                         {
-                            _displayedActivityTrackingNumber = activityTrackingObj2.TrackingNumber;
+                            _displayedActivityTrackingNumber = activityTracking.TrackingNumber;
 
                             RecentActivityMessage recentActivityMessage = new RecentActivityMessage();
 

@@ -175,17 +175,17 @@ namespace ui.brain.StateHelpers
             else
                 fileReplacementRule = FileReplacementRules.AlterNameForExistingFiles;
 
-            RestoreLocationRules restoreRooRestoreLocationRules;
+            RestoreLocationRules restoreLocationRules;
 
             if (restoreSet.RestoreToOriginalLocation)
-                restoreRooRestoreLocationRules = RestoreLocationRules.RestoreInPlace;
+                restoreLocationRules = RestoreLocationRules.RestoreInPlace;
             else
-                restoreRooRestoreLocationRules = RestoreLocationRules.RestoreInAlternateLocation;
+                restoreLocationRules = RestoreLocationRules.RestoreInAlternateLocation;
 
             foreach (LocationSelection locationSelection in restoreSet.LocationSpaceSelection.RootLocations)
             {
                 locationSelection.FileReplacementRules = fileReplacementRule;
-                locationSelection.RestoreLocationRules = restoreRooRestoreLocationRules;
+                locationSelection.RestoreLocationRules = restoreLocationRules;
 
                 if (!string.IsNullOrEmpty(restoreSet.RestoreLocation) && !restoreSet.RestoreToOriginalLocation)
                 {
@@ -236,7 +236,7 @@ namespace ui.brain.StateHelpers
 
         public delegate void CommitRestoreCompleted();
         
-        public static void Commit(LoggingContext loggingContext, BrainBase brain, RestoreOrVaultEraseRequest restoreRequest, RestoreSet restoreSet, CommitRestoreCompleted commitReStoreCompletedCallback, bool confirmed)
+        public static void Commit(LoggingContext loggingContext, BrainBase brain, RestoreOrVaultEraseRequest restoreRequest, RestoreSet restoreSet, CommitRestoreCompleted commitRestoreCompletedCallback, bool confirmed)
         {
             using (MethodLogging commitRestoreLogging = new MethodLogging(loggingContext, "RestoreStateHelper.Commit"))
             {
@@ -299,7 +299,7 @@ namespace ui.brain.StateHelpers
                                 RestoreRequestId = restoreRequest.Id,
                                 RestoreLocation = restoreSet.RestoreLocation,
                                 FullRestorePath = restoreSet.FullPath,
-                                CommitRestoreCompleted = commitReStoreCompletedCallback,
+                                CommitRestoreCompleted = commitRestoreCompletedCallback,
                                 RestoreLocationIsOriginal = restoreSet.RestoreToOriginalLocation
                             };
 
@@ -316,7 +316,7 @@ namespace ui.brain.StateHelpers
                         RestoreRequestId = restoreRequest.Id,
                         RestoreLocation = restoreSet.RestoreLocation,
                         FullRestorePath = restoreSet.FullPath,
-                        CommitRestoreCompleted = commitReStoreCompletedCallback,
+                        CommitRestoreCompleted = commitRestoreCompletedCallback,
                         RestoreLocationIsOriginal = restoreSet.RestoreToOriginalLocation
                     };
 

@@ -499,7 +499,7 @@ namespace ui.brain.StateHelpers
 
         public void SendSettingsAndDefaults(LoggingContext loggingContext)
         {
-            UserPolicySettings.ResfreshInstance(loggingContext,
+            UserPolicySettings.RefreshInstance(loggingContext,
                 RefreshUserPolicySettingListHandler, null);
         }
 
