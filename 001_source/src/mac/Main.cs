@@ -601,7 +601,7 @@ namespace mac
                 NSError tryGetResourceError;
                 if (url.TryGetResource(new NSString("NSURLVolumeNameKey"), out volumeName, out tryGetResourceError))
                 {
-                    selectedFolder = ((string)("/Volumes/" + volumeName) + url.Path);
+                    selectedFolder = "/Volumes/" + volumeName + url.Path;
                     return true;
                 }
 

@@ -247,8 +247,7 @@ namespace ui.brain
                                                 XmlSerializer xmlSerializer = new XmlSerializer(typeof(BackupPolicy));
                                                 using (StringReader stringReader = new StringReader(output.Configuration))
                                                 {
-                                                        object o = xmlSerializer.Deserialize(stringReader);
-                                                        backupPolicy = o as BackupPolicy;
+                                                        backupPolicy = xmlSerializer.Deserialize(stringReader) as BackupPolicy;
                                                 }
                                         }
                                         else

@@ -360,7 +360,7 @@ namespace ui.brain.Brains
         {
             Dalvabex.API.DeviceHasBeenProvisionedOutput output = null;
             if (this._activationConfiguration.StartClientPostActivate &&
-                ui.brain.Helpers.CheckDeviceProvisioned.Go(loggingContext, this._protectionService, out output) == 0)
+                ui.brain.Helpers.CheckDeviceProvisioned.Go(loggingContext, this._protectionService, out output) == ui.brain.Helpers.HasBeenProvisionedOutcome.Provisioned)
             {
                 BrainPuppet.RestartApplication(loggingContext);
             }

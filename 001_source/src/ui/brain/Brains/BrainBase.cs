@@ -409,7 +409,7 @@ namespace ui.brain.Brains
 			{
 				try
 				{
-					methodLogging.Log((LogLevel)Enum.Parse(typeof(LogLevel), ((object)data["level"]).ToString()), "Angular Log", ((object)data["message"]).ToString());
+					methodLogging.Log((LogLevel)Enum.Parse(typeof(LogLevel), data["level"].ToString()), "Angular Log", data["message"].ToString());
 				}
 				catch (Exception ex)
 				{
@@ -741,13 +741,13 @@ namespace ui.brain.Brains
 
 				try
 				{
-					categoryName = ((object)parsedObject["categoryName"]).ToString();
+					categoryName = parsedObject["categoryName"].ToString();
 				}
 				catch (Exception) { }
 
 				try
 				{
-					categoryExtensions = ((object)parsedObject["categoryExtensions"]).ToString();
+					categoryExtensions = parsedObject["categoryExtensions"].ToString();
 				}
 				catch (Exception) { }
 

@@ -51,7 +51,7 @@ namespace ui.brain.Messages
 						jobInfoArray.Add(currentJObj);
 					});
 
-				JObject obj = new JObject
+				return new JObject
 				{
 					{"type", MessageType.UPDATE_RECENT_ACTIVITY.ToString()},
 					{
@@ -62,7 +62,6 @@ namespace ui.brain.Messages
 						}
 					}
 				};
-				return obj;
 			}
 		}
 		#endregion Public Properties

@@ -53,7 +53,7 @@ namespace ui.brain.Messages
                     catalogLocationBreadcrumbs.Add(JsonParser.GetCatalogLocationBreadcrumb(new KeyValuePair<int, string>(bc.LocationNumber, bc.LocationName)));
                 });
 
-                JObject obj = new JObject
+                return new JObject
                 {
                     {"type", MessageType.UPDATE_RESTORE_CURRENT_VIEW.ToString()},
                     {
@@ -66,7 +66,6 @@ namespace ui.brain.Messages
                         }
                     }
                 };
-                return obj;
             }
         }
         #endregion

@@ -19,7 +19,7 @@ namespace ui.brain.Messages
         {
             get
             {
-                JObject obj = new JObject
+                return new JObject
                 {
                     {"type", MessageType.ToString()},
                     { "data",
@@ -31,7 +31,6 @@ namespace ui.brain.Messages
                         }
                     }
                 };
-                return obj;
             }
         }
         #endregion

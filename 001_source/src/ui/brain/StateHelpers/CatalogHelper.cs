@@ -339,7 +339,7 @@ namespace ui.brain.StateHelpers
                 return null;
             }
 
-            JObject obj = new JObject {
+            return new JObject {
                 { "attemptNumber", catalogLocation.AttemptNumber },
                 { "fileLastModifiedTime", catalogLocation.FileLastModifiedTimeUtc.ToString("o") },
                 { "fileSize", catalogLocation.FileSize },
@@ -351,8 +351,6 @@ namespace ui.brain.StateHelpers
                 { "removalTimeUTC", catalogLocation.RemovalTimeUTC.ToString("o")},
                 { "fullPath", catalogLocation.FullPath}
             };
-
-            return obj;
         }
 
         public void HandleInitiateFileIssuesLookup(LoggingContext loggingContext, JObject request)
@@ -516,9 +514,7 @@ namespace ui.brain.StateHelpers
         {
             int fileLocationNumber = JsonParser.GetInt(jObject, "fileLocationNumber", -1);
             int issueNumber = JsonParser.GetInt(jObject, "issueNumber", -1);
-            FileIssueNumberAction fileIssueNumberAction = new FileIssueNumberAction(issueNumber, fileLocationNumber, action);
-
-            return fileIssueNumberAction;
+            return new FileIssueNumberAction(issueNumber, fileLocationNumber, action);
         }
         #endregion
 
