@@ -220,7 +220,7 @@ namespace BranoVex
                 // change the configuration of the service using the information obtained in the previous call.
                 if (ChangeServiceConfig(serviceHandle, serviceInfo.serviceType,
                     serviceInfo.startType, serviceInfo.errorControl, serviceInfo.binaryPathName,
-                    serviceInfo.loadOrderGroup, (IntPtr)IntPtr.Zero, serviceInfo.dependencies,
+                    serviceInfo.loadOrderGroup, IntPtr.Zero, serviceInfo.dependencies,
                     Username, Password, serviceInfo.displayName) == 0)
                     throw new System.ComponentModel.Win32Exception();
             }

@@ -281,29 +281,29 @@ namespace BranoVex
 
                         // The Start Menu directory is STARTMENUAPPFOLDER, while 
                         // we read the previous value in PREVSTARTMENUAPPFOLDER
-                        string valueString2 = rk.GetValue("PREVSTARTMENUAPPFOLDER", "").ToString();
-                        log.Log(string.Format("PREVSTARTMENUAPPFOLDER: {0}", StringHelper(valueString2)));
-                        if (!string.IsNullOrEmpty(valueString2))
+                        string prevStartMenuAppFolder = rk.GetValue("PREVSTARTMENUAPPFOLDER", "").ToString();
+                        log.Log(string.Format("PREVSTARTMENUAPPFOLDER: {0}", StringHelper(prevStartMenuAppFolder)));
+                        if (!string.IsNullOrEmpty(prevStartMenuAppFolder))
                         {
-                            session["PREVSTARTMENUAPPFOLDER"] = valueString2;
+                            session["PREVSTARTMENUAPPFOLDER"] = prevStartMenuAppFolder;
                         }
 
                         // Check whether brand has changed.
 
                         // And we read the previous brand in PREVBRAND
-                        string valueString3 = rk.GetValue("PREVBRAND", "").ToString();
-                        log.Log(string.Format("PREVBRAND: {0}", StringHelper(valueString3)));
+                        string prevBrand = rk.GetValue("PREVBRAND", "").ToString();
+                        log.Log(string.Format("PREVBRAND: {0}", StringHelper(prevBrand)));
 
                         // If brand has changed, alternate CHANGEOFBRAND =1, 
                         // Else CHANGEOFBRAND = 0.
                         // As such, we will code the IP window displaying the "... installed the other brand ..."
                         // based on CHANGEOFBRAND property.
                         session["CHANGEOFBRAND"] = "0";
-                        if (!string.IsNullOrEmpty(valueString3))
+                        if (!string.IsNullOrEmpty(prevBrand))
                         {
-                            session["PREVBRAND"] = valueString3.ToString();
+                            session["PREVBRAND"] = prevBrand;
 
-                            if (string.Compare(valueString3, session["CURRBRAND"]) != 0)
+                            if (string.Compare(prevBrand, session["CURRBRAND"]) != 0)
                             {
                                 session["CHANGEOFBRAND"] = "1";
                             }
@@ -314,10 +314,10 @@ namespace BranoVex
                         // See if the build has changed. We'll store the build num in the install and
                         // if it is the same we can skip copying files. Might speed up an a reinstall or
                         // upgrade of the same build.
-                        string valueString4 = rk.GetValue("BUILDINSTALLED", "").ToString();
-                        log.Log(string.Format("BUILDINSTALLED: {0}", StringHelper(valueString4)));
+                        string buildInstalled = rk.GetValue("BUILDINSTALLED", "").ToString();
+                        log.Log(string.Format("BUILDINSTALLED: {0}", StringHelper(buildInstalled)));
 
-                        if (!string.IsNullOrEmpty(valueString4) && (string.Compare(session["BUILDNUM"], valueString4) == 0))
+                        if (!string.IsNullOrEmpty(buildInstalled) && (string.Compare(session["BUILDNUM"], buildInstalled) == 0))
                         {
                                 session["SAMEBUILDFOUND"] = "true";
                         }
@@ -400,10 +400,10 @@ namespace BranoVex
         {
             using (MethodLogging log = new MethodLogging(session["MsiLogFileLocation"], "ParameterValidation"))
             {
-                string strLocalSytem = GetSessionString(session, "RUNSERVICEASLOCALSYSTEM");
+                string strLocalSystem = GetSessionString(session, "RUNSERVICEASLOCALSYSTEM");
                 string strAdminUser = GetSessionString(session, "RUNSERVICEASADMINUSER");
 
-                if (strLocalSytem != "0" && strAdminUser != "0")
+                if (strLocalSystem != "0" && strAdminUser != "0")
                 {
                     log.Log("Cannot continue with new user role: Parameters RUNSERVICEASLOCALSYSTEM and RUNSERVICEASADMINUSER were both provided, and both are non-zero.");
                     return ActionResult.Failure;
@@ -479,29 +479,29 @@ namespace BranoVex
 
                     if (runAsAdminUser)
                     {
-                        bool allOK = false;
+                        bool anyRightFailed = false;
 
                         if (LsaUtility.SetRight(logFileLocation, customData, strAccountName, "SeDenyBatchLogonRight") != 0)
-                            allOK = true;
+                            anyRightFailed = true;
 
                         if (LsaUtility.SetRight(logFileLocation, customData, strAccountName, "SeDenyInteractiveLogonRight") != 0)
-                            allOK = true;
+                            anyRightFailed = true;
 
                         if (LsaUtility.SetRight(logFileLocation, customData, strAccountName, "SeDenyNetworkLogonRight") != 0)
-                            allOK = true;
+                            anyRightFailed = true;
 
                         if (LsaUtility.SetRight(logFileLocation, customData, strAccountName, "SeDenyRemoteInteractiveLogonRight") != 0)
-                            allOK = true;
+                            anyRightFailed = true;
 
                         if (LsaUtility.SetRight(logFileLocation, customData, strAccountName, "SeBackupPrivilege") != 0)
-                            allOK = true;
+                            anyRightFailed = true;
 
                         if (LsaUtility.SetRight(logFileLocation, customData, strAccountName, "SeRestorePrivilege") != 0)
-                            allOK = true;
+                            anyRightFailed = true;
 
                         if (LsaUtility.SetRight(logFileLocation, customData, strAccountName, "SeChangeNotifyPrivilege") != 0)
-                            allOK = true;
-                        if (allOK)
+                            anyRightFailed = true;
+                        if (anyRightFailed)
                         {
                             return ActionResult.Failure;
                         }
